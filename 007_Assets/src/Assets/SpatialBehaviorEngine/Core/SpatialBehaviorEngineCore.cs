@@ -48,7 +48,9 @@ namespace SpatialBehaviorEngine
         Expansion,
         Contraction,
         FigureEight,
-        RandomWalk
+        RandomWalk,
+        Drift,
+        Stationary
     }
 
     [Serializable]

@@ -1,5 +1,4 @@
 using SpatialBehaviorEngine.Demos.EmbodiedChat;
-using SpatialBehaviorEngine.Unity;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,0 +1,215 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace SpatialMusicPlayer
+{
+    /// <summary>Runs the commands of the player against the scene that is loaded.</summary>
+    public class Player
+    {
+        public IEnumerable<string> Execute(string line)
+        {
+            string[] parts = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0 || parts[0].StartsWith("#"))
+            {
+                return Array.Empty<string>();
+            }
+
+            string argument = parts.Length > 1 ? parts[1].Trim() : string.Empty;
+            int messages = Debug.Messages.Count;
+            List<string> output = new List<string>();
+            switch (parts[0])
+            {
+                case "wait":
+                    Engine.RunSeconds(ParseFloat(argument));
+                    break;
+                case "click":
+                    output.Add(Click(argument));
+                    Engine.RunFrame();
+                    break;
+                case "set":
+                    output.Add(Set(argument));
+                    Engine.RunFrame();
+                    break;
+                case "show":
+                    output.AddRange(argument.Length == 0 ? ShowAll() : ShowObject(argument));
+                    break;
+                default:
+                    output.Add("unknown command " + parts[0]);
+                    break;
+            }
+
+            output.AddRange(Debug.Messages.Skip(messages).Select(m => "log " + m));
+            return output.Where(o => o != null);
+        }
+
+        public static GameObject Find(string name)
+        {
+            return Engine.AllObjects().FirstOrDefault(o => o.name == name && o.activeInHierarchy) ?? Engine.Find(name);
+        }
+
+        private static string Click(string name)
+        {
+            GameObject target = Find(name);
+            if (target == null)
+            {
+                GUI.Click(name);
+                return null;
+            }
+
+            if (!target.activeInHierarchy)
+            {
+                return name + " is not active";
+            }
+
+            PointerEventData eventData = new PointerEventData { clickCount = 1 };
+            IPointerClickHandler handler = target.GetComponent<IPointerClickHandler>();
+            if (handler == null)
+            {
+                return name + " takes no clicks";
+            }
+
+            handler.OnPointerClick(eventData);
+            return null;
+        }
+
+        private static string Set(string argument)
+        {
+            string[] parts = argument.Split(' ', 2);
+            GameObject target = parts.Length == 2 ? Find(parts[0]) : null;
+            if (target == null)
+            {
+                return "no object " + parts[0];
+            }
+
+            string value = parts[1];
+            if (target.GetComponent<Slider>() is Slider slider)
+            {
+                slider.value = ParseFloat(value);
+            }
+            else if (target.GetComponent<Toggle>() is Toggle toggle)
+            {
+                toggle.isOn = value == "1" || value.Equals("true", StringComparison.OrdinalIgnoreCase) || value == "on";
+            }
+            else if (target.GetComponent<Dropdown>() is Dropdown dropdown)
+            {
+                dropdown.value = (int)ParseFloat(value);
+            }
+            else if (target.GetComponent<InputField>() is InputField input)
+            {
+                input.text = value;
+            }
+            else
+            {
+                return parts[0] + " holds no value";
+            }
+
+            return null;
+        }
+
+        private static IEnumerable<string> ShowAll()
+        {
+            yield return "time " + Time.time.ToString("0.00", CultureInfo.InvariantCulture);
+            foreach (GameObject gameObject in Engine.AllObjects().Where(o => o.activeInHierarchy))
+            {
+                string state = Describe(gameObject);
+                if (state != null)
+                {
+                    yield return gameObject.name + ": " + state;
+                }
+            }
+
+            foreach (string item in GUI.Items)
+            {
+                yield return "gui " + item.Replace("\n", " | ");
+            }
+        }
+
+        private static IEnumerable<string> ShowObject(string name)
+        {
+            GameObject target = Find(name);
+            if (target == null)
+            {
+                yield return "no object " + name;
+                yield break;
+            }
+
+            yield return name + " active=" + target.activeInHierarchy + " position=" + target.transform.position + " scale=" + target.transform.localScale;
+            string state = Describe(target);
+            if (state != null)
+            {
+                yield return "  " + state;
+            }
+
+            foreach (Component component in target.GetComponentsInChildren<Component>(true).Where(c => c.gameObject == target))
+            {
+                string detail = DescribeComponent(component);
+                if (detail != null)
+                {
+                    yield return "  " + detail;
+                }
+            }
+        }
+
+        private static string Describe(GameObject gameObject)
+        {
+            if (gameObject.GetComponent<Dropdown>() is Dropdown dropdown)
+            {
+                return "[dropdown " + dropdown.value + "] " + (dropdown.value < dropdown.options.Count ? dropdown.options[dropdown.value].text : string.Empty) + " (" + dropdown.options.Count + " options)";
+            }
+
+            if (gameObject.GetComponent<Slider>() is Slider slider)
+            {
+                return "[slider] " + slider.value.ToString("0.###", CultureInfo.InvariantCulture) + " in " + slider.minValue.ToString(CultureInfo.InvariantCulture) + ".." + slider.maxValue.ToString(CultureInfo.InvariantCulture);
+            }
+
+            if (gameObject.GetComponent<Toggle>() is Toggle toggle)
+            {
+                return "[toggle] " + (toggle.isOn ? "on" : "off");
+            }
+
+            if (gameObject.GetComponent<InputField>() is InputField input)
+            {
+                return "[input] " + input.text;
+            }
+
+            if (gameObject.GetComponent<Button>() is Button button)
+            {
+                Text label = gameObject.GetComponentInChildren<Text>();
+                return "[button] " + (label != null ? label.text : string.Empty) + (button.interactable ? string.Empty : " (disabled)");
+            }
+
+            if (gameObject.GetComponent<Text>() is Text text && text.enabled && !string.IsNullOrEmpty(text.text) && text.transform.parent?.GetComponent<Selectable>() == null)
+            {
+                return text.text.Replace("\n", " | ");
+            }
+
+            return null;
+        }
+
+        private static string DescribeComponent(Component component)
+        {
+            switch (component)
+            {
+                case AudioSource source:
+                    return "AudioSource clip=" + (source.clip != null ? source.clip.name : "none") + " playing=" + source.isPlaying + " time=" + source.time.ToString("0.00", CultureInfo.InvariantCulture) + " volume=" + source.volume.ToString("0.00", CultureInfo.InvariantCulture) + " mute=" + source.mute;
+                case Light light:
+                    return "Light intensity=" + light.intensity.ToString("0.00", CultureInfo.InvariantCulture) + " color=" + light.color;
+                case Renderer renderer:
+                    return component.GetType().Name + " enabled=" + renderer.enabled;
+                case TextMesh mesh:
+                    return "TextMesh " + mesh.text;
+                case Graphic graphic when graphic is not Text:
+                    return graphic.GetType().Name + " vertices=" + graphic.Mesh.currentVertCount;
+                default:
+                    return null;
+            }
+        }
+
+        public static float ParseFloat(string value) => float.Parse(value, NumberStyles.Float, CultureInfo.InvariantCulture);
+    }
+}
