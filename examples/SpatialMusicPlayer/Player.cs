@@ -5,6 +5,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using Object = UnityEngine.Object;
 
 namespace SpatialMusicPlayer
 {
@@ -123,6 +124,11 @@ namespace SpatialMusicPlayer
                 }
             }
 
+            foreach (SpatialBehaviorEngine.SpatialBehaviorApplier applier in Object.FindObjectsByType<SpatialBehaviorEngine.SpatialBehaviorApplier>(FindObjectsInactive.Exclude))
+            {
+                yield return applier.name + " at " + applier.transform.position;
+            }
+
             foreach (string item in GUI.Items)
             {
                 yield return "gui " + item.Replace("\n", " | ");
@@ -197,6 +203,8 @@ namespace SpatialMusicPlayer
             {
                 case AudioSource source:
                     return "AudioSource clip=" + (source.clip != null ? source.clip.name : "none") + " playing=" + source.isPlaying + " time=" + source.time.ToString("0.00", CultureInfo.InvariantCulture) + " volume=" + source.volume.ToString("0.00", CultureInfo.InvariantCulture) + " mute=" + source.mute;
+                case SpatialBehaviorEngine.SpatialMusic.RuleBasedSpatialMusicPlayer rules:
+                    return "RuleBasedSpatialMusicPlayer playing=" + rules.isPlaying + " paused=" + rules.isPaused + " time=" + rules.currentTime.ToString("0.00", CultureInfo.InvariantCulture) + " section=" + rules.currentSection;
                 case Light light:
                     return "Light intensity=" + light.intensity.ToString("0.00", CultureInfo.InvariantCulture) + " color=" + light.color;
                 case Renderer renderer:

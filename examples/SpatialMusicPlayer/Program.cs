@@ -12,8 +12,15 @@ namespace SpatialMusicPlayer
             if (args.Length == 0)
             {
                 Console.Error.WriteLine("usage: SpatialMusicPlayer <scene> [--data DIR] [--song FOLDER ...] [--music DIR]");
+                Console.Error.WriteLine("       SpatialMusicPlayer make-song FOLDER   (writes a generated processed-song folder)");
                 Console.Error.WriteLine("scenes: " + string.Join(", ", Scenes.Names));
                 return 2;
+            }
+
+            if (args[0] == "make-song" && args.Length == 2)
+            {
+                Console.WriteLine("wrote " + SongFolders.Write(Path.GetFullPath(args[1])));
+                return 0;
             }
 
             SceneOptions options = new SceneOptions();

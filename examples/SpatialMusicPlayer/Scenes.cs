@@ -14,6 +14,8 @@ namespace SpatialMusicPlayer
             ["trajectory-demo"] = DemoScenes.TrajectoryDemo,
             ["arrangement-demo"] = DemoScenes.ArrangementDemo,
             ["voice-demo"] = DemoScenes.VoiceDemo,
+            ["real-song"] = RealSongScenes.RealSong,
+            ["rule-player"] = RealSongScenes.RulePlayer,
         };
 
         public static IEnumerable<string> Names => builders.Keys;

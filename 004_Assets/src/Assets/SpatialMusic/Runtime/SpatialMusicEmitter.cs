@@ -1,5 +1,4 @@
 using System;
-using SpatialBehaviorEngine.Core;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -50,7 +50,8 @@ namespace SpatialBehaviorEngine
         FigureEight,
         RandomWalk,
         Drift,
-        Stationary
+        Stationary,
+        StaticOffset
     }
 
     [Serializable]

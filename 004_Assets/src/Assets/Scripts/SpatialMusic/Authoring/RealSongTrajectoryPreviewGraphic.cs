@@ -80,12 +80,12 @@ namespace SpatialBehaviorEngine.SpatialMusic.Authoring
         }
 
 
-        public static Vector2 EvaluateModePath(SpatialBehaviorEngine.SpatialMusic.Authoring.RealSongComponentMotionMode mode, float phase, SpatialBehaviorEngine.SpatialMusic.Authoring.RealSongCustomTrajectoryData custom = null)
+        public static Vector2 EvaluateModePath(SpatialBehaviorEngine.SpatialMusic.Authoring.RealSongComponentMotionMode mode, float phase, SpatialBehaviorEngine.SpatialMusic.RealSongCustomTrajectoryData custom = null)
         {
             return ProjectToPreview(EvaluateModePath3D(mode, phase, custom));
         }
 
-        public static Vector3 EvaluateModePath3D(SpatialBehaviorEngine.SpatialMusic.Authoring.RealSongComponentMotionMode mode, float phase, SpatialBehaviorEngine.SpatialMusic.Authoring.RealSongCustomTrajectoryData custom = null)
+        public static Vector3 EvaluateModePath3D(SpatialBehaviorEngine.SpatialMusic.Authoring.RealSongComponentMotionMode mode, float phase, SpatialBehaviorEngine.SpatialMusic.RealSongCustomTrajectoryData custom = null)
         {
             switch (mode)
             {
@@ -119,7 +119,7 @@ namespace SpatialBehaviorEngine.SpatialMusic.Authoring
                 case RealSongComponentMotionMode.Custom:
                     if (custom == null) return Vector3.zero;
                     custom.EnsureDefaults();
-                    return (SpatialBehaviorEngine.SpatialMusic.Authoring.RealSongCustomTrajectorySampler.SampleClosed(custom.pathPoints3D, phase / (Mathf.PI * 2.0f)) - Vector3.one * 0.5f) * 2.0f;
+                    return (SpatialBehaviorEngine.SpatialMusic.RealSongCustomTrajectorySampler.SampleClosed(custom.pathPoints3D, phase / (Mathf.PI * 2.0f)) - Vector3.one * 0.5f) * 2.0f;
                 case RealSongComponentMotionMode.OrbitHorizontalXZ:
                     return new Vector3(0.72f * Mathf.Cos(phase), 0.0f, 0.72f * Mathf.Sin(phase));
                 case RealSongComponentMotionMode.Corkscrew3D:

@@ -1,0 +1,131 @@
+using System.Linq;
+using SpatialBehaviorEngine;
+using SpatialBehaviorEngine.SpatialMusic;
+using SpatialBehaviorEngine.SpatialMusic.Authoring;
+using UnityEngine;
+using UnityEngine.UI;
+using static SpatialMusicPlayer.SceneKit;
+
+namespace SpatialMusicPlayer
+{
+    /// <summary>The real-song runtime scenes of 004_Assets: the authoring controller and the rule-based player.</summary>
+    public static class RealSongScenes
+    {
+        private static readonly string[] DisplayNames = { "Lead Vocal", "Drums", "Bass", "Other Instruments" };
+        private static readonly Vector2[] Bands = { new Vector2(180f, 4000f), new Vector2(40f, 16000f), new Vector2(30f, 250f), new Vector2(250f, 8000f) };
+        private static readonly Color[] Colors = { new Color(1f, 0.45f, 0.7f), new Color(1f, 0.75f, 0.2f), new Color(0.3f, 0.6f, 1f), new Color(0.4f, 1f, 0.6f) };
+
+        public static void RealSong(SceneOptions options) => Build(options, true);
+
+        /// <summary>The runtime of the real-song scene, with the installed songs of --song; the apps build on it.</summary>
+        public static RealSongSpatialMusicDemoController Build(SceneOptions options, bool installSongs)
+        {
+            GameObject camera = Object("Main Camera", new Vector3(0f, 2.5f, -6f));
+            camera.tag = "MainCamera";
+            camera.AddComponent<Camera>();
+            camera.transform.rotation = Quaternion.Euler(12f, 0f, 0f);
+            Transform stage = Object("StageOrigin", Vector3.zero).transform;
+            GameObject receiver = Object("Receiver", new Vector3(0f, 0f, 0f), stage);
+            receiver.AddComponent<AudioListener>();
+            TextMesh receiverLabel = Add<TextMesh>("ReceiverLabel", new Vector3(0f, 0.6f, 0f), receiver.transform);
+            receiverLabel.text = "YOU";
+
+            RealSongSpatialMusicDemoController controller = Add<RealSongSpatialMusicDemoController>("SpatialMusicController", Vector3.zero);
+            controller.masterAudioSource = controller.gameObject.AddComponent<AudioSource>();
+            controller.stageOrigin = stage;
+            controller.receiverVisual = receiver.transform;
+            controller.receiverLabel = receiverLabel;
+            controller.playOnStart = false;
+            if (installSongs)
+            {
+                controller.availableSongs = options.SongFolders.Select(SongFolders.Load).ToArray();
+            }
+
+            RectTransform canvas = Canvas();
+            controller.songTitleText = Text("songTitleText", canvas);
+            controller.periodText = Text("periodText", canvas);
+            controller.timeText = Text("timeText", canvas);
+            controller.ruleDescriptionText = Text("ruleDescriptionText", canvas);
+            controller.componentStatusText = Text("componentStatusText", canvas);
+            controller.playPauseButton = Button("playPauseButton", canvas);
+            controller.playPauseButtonText = controller.playPauseButton.GetComponentInChildren<Text>();
+            controller.playPauseButtonText.gameObject.name = "playPauseButtonText";
+            controller.restartButton = Button("restartButton", canvas);
+            controller.songDropdown = Dropdown("songDropdown", canvas);
+            controller.ruleDropdown = Dropdown("ruleDropdown", canvas);
+            controller.volumeSlider = Slider("volumeSlider", canvas);
+            controller.seekSlider = Slider("seekSlider", canvas);
+
+            controller.componentVisuals = new RealSongComponentVisual[4];
+            for (int i = 0; i < 4; i++)
+            {
+                controller.componentVisuals[i] = Stem(i, stage, canvas);
+            }
+
+            return controller;
+        }
+
+        private static RealSongComponentVisual Stem(int index, Transform stage, RectTransform canvas)
+        {
+            string id = SongFolders.ElementIds[index];
+            GameObject body = Object("Stem." + id, new Vector3((index - 1.5f) * 1.5f, 1f, 3f), stage);
+            body.AddComponent<SpatialBehaviorApplier>();
+            RectTransform panel = Panel("StemPanel." + id, canvas, new Vector2(300f, 240f));
+            var visual = new RealSongComponentVisual
+            {
+                elementId = id,
+                displayName = DisplayNames[index],
+                minimumFrequency = Bands[index].x,
+                maximumFrequency = Bands[index].y,
+                displayColor = Colors[index],
+                stemAudioSource = body.AddComponent<AudioSource>(),
+                visualTransform = body.transform,
+                visualRenderer = body.AddComponent<MeshRenderer>(),
+                trailRenderer = body.AddComponent<TrailRenderer>(),
+                glowStickRenderer = Add<LineRenderer>("GlowStick." + id, Vector3.zero, body.transform),
+                centerMarkerTransform = Object("CenterMarker." + id, Vector3.zero, stage).transform,
+                centerLinkRenderer = Add<LineRenderer>("CenterLink." + id, Vector3.zero, stage),
+                worldLabel = Add<TextMesh>("Label." + id, new Vector3(0f, 0.5f, 0f), body.transform),
+                muteToggle = Toggle("muteToggle." + id, panel, false),
+                motionModeDropdown = Dropdown("motionModeDropdown." + id, panel),
+                trajectorySelectionText = Text("trajectorySelectionText." + id, panel),
+                localIntensitySlider = Slider("localIntensitySlider." + id, panel, 0f, 4f),
+                localIntensityText = Text("localIntensityText." + id, panel),
+                motionSpeedSlider = Slider("motionSpeedSlider." + id, panel, 0f, 4f),
+                motionSpeedText = Text("motionSpeedText." + id, panel),
+                speedEvolutionDropdown = Dropdown("speedEvolutionDropdown." + id, panel),
+                correlationDropdown = Dropdown("correlationDropdown." + id, panel),
+                centerModeDropdown = Dropdown("centerModeDropdown." + id, panel),
+                centerXSlider = Slider("centerXSlider." + id, panel, -4f, 4f),
+                centerYSlider = Slider("centerYSlider." + id, panel, -4f, 4f),
+                centerZSlider = Slider("centerZSlider." + id, panel, -4f, 4f),
+            };
+            visual.centerMarkerRenderer = visual.centerMarkerTransform.gameObject.AddComponent<MeshRenderer>();
+            return visual;
+        }
+
+        public static void RulePlayer(SceneOptions options)
+        {
+            RuleBasedSpatialMusicPlayer player = Add<RuleBasedSpatialMusicPlayer>("RuleBasedSpatialMusicPlayer", Vector3.zero);
+            player.playOnStart = false;
+            RealSongCatalogEntry song = options.SongFolders.Select(SongFolders.Load).FirstOrDefault();
+            player.analysisJson = song?.analysisJson;
+            player.stemBindings = new SpatialMusicStemBinding[4];
+            for (int i = 0; i < 4; i++)
+            {
+                string id = SongFolders.ElementIds[i];
+                GameObject body = Object("Stem." + id, new Vector3((i - 1.5f) * 1.5f, 1f, 3f));
+                AudioSource source = body.AddComponent<AudioSource>();
+                source.clip = song?.FindStem(id);
+                player.stemBindings[i] = new SpatialMusicStemBinding { elementId = id, audioSource = source, behaviorApplier = body.AddComponent<SpatialBehaviorApplier>() };
+            }
+
+            RectTransform canvas = Canvas();
+            Button("playButton", canvas, player.Play);
+            Button("pauseButton", canvas, player.Pause);
+            Button("resumeButton", canvas, player.Resume);
+            Button("stopButton", canvas, player.Stop);
+            Button("seekButton", canvas, () => player.Seek(2f));
+        }
+    }
+}
