@@ -36,6 +36,17 @@ namespace SpatialMusicPlayer
                     output.Add(Set(argument));
                     Engine.RunFrame();
                     break;
+                case "drag":
+                    output.Add(Drag(argument));
+                    break;
+                case "mouse":
+                    output.Add(Mouse(argument));
+                    break;
+                case "scroll":
+                    UnityEngine.InputSystem.Mouse.current.SetState(false, false, false, Vector2.zero, ParseFloat(argument));
+                    Engine.RunFrame();
+                    UnityEngine.InputSystem.Mouse.current.SetState(false, false, false, Vector2.zero, 0f);
+                    break;
                 case "show":
                     output.AddRange(argument.Length == 0 ? ShowAll() : ShowObject(argument));
                     break;
@@ -53,7 +64,11 @@ namespace SpatialMusicPlayer
             return Engine.AllObjects().FirstOrDefault(o => o.name == name && o.activeInHierarchy) ?? Engine.Find(name);
         }
 
-        private static string Click(string name)
+        private GameObject lastClicked;
+        private float lastClickTime;
+        private int clickCount;
+
+        private string Click(string name)
         {
             GameObject target = Find(name);
             if (target == null)
@@ -67,14 +82,78 @@ namespace SpatialMusicPlayer
                 return name + " is not active";
             }
 
-            PointerEventData eventData = new PointerEventData { clickCount = 1 };
             IPointerClickHandler handler = target.GetComponent<IPointerClickHandler>();
             if (handler == null)
             {
                 return name + " takes no clicks";
             }
 
-            handler.OnPointerClick(eventData);
+            // As the EventSystem counts them: clicks on one object within 0.3 s make a double click.
+            clickCount = target == lastClicked && Time.unscaledTime - lastClickTime < 0.3f ? clickCount + 1 : 1;
+            lastClicked = target;
+            lastClickTime = Time.unscaledTime;
+            handler.OnPointerClick(new PointerEventData { clickCount = clickCount, position = Center(target) });
+            return null;
+        }
+
+        private static Vector2 Center(GameObject target) => Point(target, 0.5f, 0.5f);
+
+        private static Vector2 Point(GameObject target, float x, float y)
+        {
+            if (target.transform is not RectTransform rect)
+            {
+                return Vector2.zero;
+            }
+
+            Vector3[] corners = new Vector3[4];
+            rect.GetWorldCorners(corners);
+            Vector2 size = new Vector2(corners[2].x - corners[0].x, corners[2].y - corners[0].y);
+            return new Vector2(corners[0].x + size.x * x, corners[0].y + size.y * y);
+        }
+
+        private static string Drag(string argument)
+        {
+            string[] parts = argument.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            GameObject target = parts.Length == 5 ? Find(parts[0]) : null;
+            if (target == null || !target.activeInHierarchy)
+            {
+                return parts.Length == 5 ? parts[0] + " is not active" : "drag NAME X0 Y0 X1 Y1";
+            }
+
+            Vector2 start = Point(target, ParseFloat(parts[1]), ParseFloat(parts[2]));
+            Vector2 end = Point(target, ParseFloat(parts[3]), ParseFloat(parts[4]));
+            var eventData = new PointerEventData { position = start, pressPosition = start, clickCount = 1 };
+            EventSystem.current.PointerOverUI = true;
+            target.GetComponent<IPointerDownHandler>()?.OnPointerDown(eventData);
+            target.GetComponent<IBeginDragHandler>()?.OnBeginDrag(eventData);
+            const int steps = 12;
+            for (int step = 1; step <= steps; step++)
+            {
+                Vector2 next = Vector2.LerpUnclamped(start, end, (float)step / steps);
+                eventData.delta = next - eventData.position;
+                eventData.position = next;
+                target.GetComponent<IDragHandler>()?.OnDrag(eventData);
+                Engine.RunFrame();
+            }
+
+            target.GetComponent<IPointerUpHandler>()?.OnPointerUp(eventData);
+            target.GetComponent<IEndDragHandler>()?.OnEndDrag(eventData);
+            EventSystem.current.PointerOverUI = false;
+            return null;
+        }
+
+        private static string Mouse(string argument)
+        {
+            string[] parts = argument.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length != 3)
+            {
+                return "mouse left|right|middle|none DX DY";
+            }
+
+            var mouse = UnityEngine.InputSystem.Mouse.current;
+            mouse.SetState(parts[0] == "left", parts[0] == "right", parts[0] == "middle", new Vector2(ParseFloat(parts[1]), ParseFloat(parts[2])), 0f);
+            Engine.RunFrame();
+            mouse.SetState(false, false, false, Vector2.zero, 0f);
             return null;
         }
 

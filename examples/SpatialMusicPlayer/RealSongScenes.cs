@@ -42,26 +42,47 @@ namespace SpatialMusicPlayer
             }
 
             RectTransform canvas = Canvas();
-            controller.songTitleText = Text("songTitleText", canvas);
-            controller.periodText = Text("periodText", canvas);
-            controller.timeText = Text("timeText", canvas);
-            controller.ruleDescriptionText = Text("ruleDescriptionText", canvas);
-            controller.componentStatusText = Text("componentStatusText", canvas);
-            controller.playPauseButton = Button("playPauseButton", canvas);
+            RectTransform playbackPage = Panel("playbackPage", canvas, new Vector2(1920f, 1080f));
+            controller.songTitleText = Text("songTitleText", playbackPage);
+            controller.periodText = Text("periodText", playbackPage);
+            controller.timeText = Text("timeText", playbackPage);
+            controller.ruleDescriptionText = Text("ruleDescriptionText", playbackPage);
+            controller.componentStatusText = Text("componentStatusText", playbackPage);
+            controller.playPauseButton = Button("playPauseButton", playbackPage);
             controller.playPauseButtonText = controller.playPauseButton.GetComponentInChildren<Text>();
             controller.playPauseButtonText.gameObject.name = "playPauseButtonText";
-            controller.restartButton = Button("restartButton", canvas);
-            controller.songDropdown = Dropdown("songDropdown", canvas);
-            controller.ruleDropdown = Dropdown("ruleDropdown", canvas);
-            controller.volumeSlider = Slider("volumeSlider", canvas);
-            controller.seekSlider = Slider("seekSlider", canvas);
+            controller.restartButton = Button("restartButton", playbackPage);
+            controller.songDropdown = Dropdown("songDropdown", playbackPage);
+            controller.ruleDropdown = Dropdown("ruleDropdown", playbackPage);
+            controller.volumeSlider = Slider("volumeSlider", playbackPage);
+            controller.seekSlider = Slider("seekSlider", playbackPage);
 
+            RectTransform stemsPanel = Panel("stemsPanel", playbackPage, new Vector2(1240f, 560f), new Vector2(0f, -200f));
             controller.componentVisuals = new RealSongComponentVisual[4];
+            var stemPanels = new GameObject[4];
             for (int i = 0; i < 4; i++)
             {
-                controller.componentVisuals[i] = Stem(i, stage, canvas);
+                controller.componentVisuals[i] = Stem(i, stage, stemsPanel);
+                stemPanels[i] = controller.componentVisuals[i].muteToggle.transform.parent.gameObject;
             }
 
+            PanelTools(stemsPanel, stemPanels);
+            controller.customTrajectoryEditor = Editor(canvas);
+            controller.customTrajectoryManager = Manager(canvas, playbackPage);
+            controller.performanceRecorder = Add<SpatialSongPerformanceRecorder>("SpatialSongPerformanceRecorder", Vector3.zero);
+            controller.performanceRecorder.statusText = Text("recorderStatusText", playbackPage);
+            controller.performanceRecorder.recordButton = Button("recordButton", playbackPage);
+            controller.performanceRecorder.saveButton = Button("saveButton", playbackPage);
+
+            RealSongStageOrbitController orbit = camera.AddComponent<RealSongStageOrbitController>();
+            orbit.controlledCamera = camera.GetComponent<Camera>();
+            orbit.viewPivot = Object("ViewPivot", new Vector3(0f, 1f, 2f)).transform;
+            orbit.resetButton = Button("resetButton", playbackPage);
+            orbit.helpText = Text("orbitHelpText", playbackPage);
+
+            RealSongSongImportButton import = Add<RealSongSongImportButton>("RealSongSongImportButton", Vector3.zero);
+            import.importButton = Button("importButton", playbackPage);
+            import.statusText = Text("importStatusText", playbackPage);
             return controller;
         }
 
@@ -70,7 +91,7 @@ namespace SpatialMusicPlayer
             string id = SongFolders.ElementIds[index];
             GameObject body = Object("Stem." + id, new Vector3((index - 1.5f) * 1.5f, 1f, 3f), stage);
             body.AddComponent<SpatialBehaviorApplier>();
-            RectTransform panel = Panel("StemPanel." + id, canvas, new Vector2(300f, 240f));
+            RectTransform panel = Panel("StemPanel." + id, canvas, new Vector2(300f, 240f), new Vector2((index - 1.5f) * 310f, 0f));
             var visual = new RealSongComponentVisual
             {
                 elementId = id,
@@ -101,7 +122,61 @@ namespace SpatialMusicPlayer
                 centerZSlider = Slider("centerZSlider." + id, panel, -4f, 4f),
             };
             visual.centerMarkerRenderer = visual.centerMarkerTransform.gameObject.AddComponent<MeshRenderer>();
+            visual.trajectoryPreview = Widget<RealSongTrajectoryPreviewGraphic>("trajectoryPreview." + id, panel, new Vector2(120f, 80f));
+            visual.trajectoryPreview.color = Colors[index];
             return visual;
+        }
+
+        private static void PanelTools(RectTransform panel, GameObject[] content)
+        {
+            RuntimeAdjustablePanelHandle move = Widget<RuntimeAdjustablePanelHandle>("moveHandle", panel, new Vector2(1240f, 40f));
+            move.targetPanel = panel;
+            RuntimeAdjustablePanelHandle scale = Widget<RuntimeAdjustablePanelHandle>("scaleHandle", panel, new Vector2(40f, 40f));
+            scale.targetPanel = panel;
+            scale.mode = RuntimePanelHandleMode.ScaleFromBottomRight;
+            RuntimePanelMinimizeToggle minimize = Button("minimizeButton", panel).gameObject.AddComponent<RuntimePanelMinimizeToggle>();
+            minimize.targetPanel = panel;
+            minimize.contentObjects = content;
+            RuntimePanelFullscreenToggle fullscreen = Button("fullscreenButton", panel).gameObject.AddComponent<RuntimePanelFullscreenToggle>();
+            fullscreen.targetPanel = panel;
+        }
+
+        private static RealSongCustomTrajectoryEditor Editor(RectTransform canvas)
+        {
+            RealSongCustomTrajectoryEditor editor = Add<RealSongCustomTrajectoryEditor>("RealSongCustomTrajectoryEditor", Vector3.zero);
+            RectTransform root = Panel("editorRoot", canvas, new Vector2(1200f, 700f));
+            editor.editorRoot = root.gameObject;
+            editor.toolDropdown = Dropdown("toolDropdown", root);
+            editor.trajectoryNameInput = Input("trajectoryNameInput", root);
+            editor.trajectoryCanvas = Widget<RealSongDrawingCanvas>("trajectoryCanvas", root, new Vector2(400f, 400f));
+            editor.heightCanvas = Widget<RealSongDrawingCanvas>("heightCanvas", root, new Vector2(400f, 200f));
+            editor.speedCanvas = Widget<RealSongDrawingCanvas>("speedCanvas", root, new Vector2(400f, 200f));
+            editor.speedCanvas.speedPlot = true;
+            editor.statusText = Text("editorStatusText", root);
+            editor.defaultPathButton = Button("defaultPathButton", root);
+            editor.clearButton = Button("clearButton", root);
+            editor.resetSpeedButton = Button("resetSpeedButton", root);
+            editor.closeButton = Button("closeButton", root);
+            editor.applyButton = Button("applyButton", root);
+            return editor;
+        }
+
+        private static RealSongCustomTrajectoryManagerPage Manager(RectTransform canvas, RectTransform playbackPage)
+        {
+            RealSongCustomTrajectoryManagerPage manager = Add<RealSongCustomTrajectoryManagerPage>("RealSongCustomTrajectoryManagerPage", Vector3.zero);
+            RectTransform page = Panel("managerPage", canvas, new Vector2(1920f, 1080f));
+            manager.playbackPage = playbackPage.gameObject;
+            manager.managerPage = page.gameObject;
+            manager.openButton = Button("openButton", playbackPage);
+            manager.backButton = Button("backButton", page);
+            manager.newButton = Button("newButton", page);
+            manager.duplicateButton = Button("duplicateButton", page);
+            manager.editButton = Button("editButton", page);
+            manager.deleteButton = Button("deleteButton", page);
+            manager.libraryDropdown = Dropdown("libraryDropdown", page);
+            manager.nameInput = Input("nameInput", page);
+            manager.statusText = Text("managerStatusText", page);
+            return manager;
         }
 
         public static void RulePlayer(SceneOptions options)
