@@ -47,6 +47,12 @@ namespace SpatialMusicPlayer
                     Engine.RunFrame();
                     UnityEngine.InputSystem.Mouse.current.SetState(false, false, false, Vector2.zero, 0f);
                     break;
+                case "pick":
+                    AndroidDevice.AnswerPicker(argument == "cancel" ? null : argument.Split(';')[0]);
+                    break;
+                case "permission":
+                    AndroidDevice.AnswerPermission(argument != "deny");
+                    break;
                 case "show":
                     output.AddRange(argument.Length == 0 ? ShowAll() : ShowObject(argument));
                     break;
@@ -167,6 +173,11 @@ namespace SpatialMusicPlayer
             }
 
             string value = parts[1];
+            if (target.GetComponent<Selectable>() is Selectable selectable && !selectable.IsInteractable())
+            {
+                return parts[0] + " is not interactable";
+            }
+
             if (target.GetComponent<Slider>() is Slider slider)
             {
                 slider.value = ParseFloat(value);
@@ -224,7 +235,7 @@ namespace SpatialMusicPlayer
             }
 
             yield return name + " active=" + target.activeInHierarchy + " position=" + target.transform.position + " scale=" + target.transform.localScale;
-            string state = Describe(target);
+            string state = target.GetComponent<Text>() is Text text && target.GetComponent<Selectable>() == null ? text.text.Replace("\n", " | ") : Describe(target);
             if (state != null)
             {
                 yield return "  " + state;

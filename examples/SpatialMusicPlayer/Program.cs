@@ -47,6 +47,7 @@ namespace SpatialMusicPlayer
                 }
             }
 
+            Engine.RealTime = true;
             Player player;
             try
             {

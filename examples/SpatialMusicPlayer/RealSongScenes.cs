@@ -18,7 +18,7 @@ namespace SpatialMusicPlayer
         public static void RealSong(SceneOptions options) => Build(options, true);
 
         /// <summary>The runtime of the real-song scene, with the installed songs of --song; the apps build on it.</summary>
-        public static RealSongSpatialMusicDemoController Build(SceneOptions options, bool installSongs)
+        public static RealSongSpatialMusicDemoController Build(SceneOptions options, bool installSongs, bool authoringUi = true)
         {
             GameObject camera = Object("Main Camera", new Vector3(0f, 2.5f, -6f));
             camera.tag = "MainCamera";
@@ -39,6 +39,17 @@ namespace SpatialMusicPlayer
             if (installSongs)
             {
                 controller.availableSongs = options.SongFolders.Select(SongFolders.Load).ToArray();
+            }
+
+            if (!authoringUi)
+            {
+                controller.componentVisuals = new RealSongComponentVisual[4];
+                for (int i = 0; i < 4; i++)
+                {
+                    controller.componentVisuals[i] = Stem(i, stage, null);
+                }
+
+                return controller;
             }
 
             RectTransform canvas = Canvas();
@@ -91,7 +102,6 @@ namespace SpatialMusicPlayer
             string id = SongFolders.ElementIds[index];
             GameObject body = Object("Stem." + id, new Vector3((index - 1.5f) * 1.5f, 1f, 3f), stage);
             body.AddComponent<SpatialBehaviorApplier>();
-            RectTransform panel = Panel("StemPanel." + id, canvas, new Vector2(300f, 240f), new Vector2((index - 1.5f) * 310f, 0f));
             var visual = new RealSongComponentVisual
             {
                 elementId = id,
@@ -107,21 +117,27 @@ namespace SpatialMusicPlayer
                 centerMarkerTransform = Object("CenterMarker." + id, Vector3.zero, stage).transform,
                 centerLinkRenderer = Add<LineRenderer>("CenterLink." + id, Vector3.zero, stage),
                 worldLabel = Add<TextMesh>("Label." + id, new Vector3(0f, 0.5f, 0f), body.transform),
-                muteToggle = Toggle("muteToggle." + id, panel, false),
-                motionModeDropdown = Dropdown("motionModeDropdown." + id, panel),
-                trajectorySelectionText = Text("trajectorySelectionText." + id, panel),
-                localIntensitySlider = Slider("localIntensitySlider." + id, panel, 0f, 4f),
-                localIntensityText = Text("localIntensityText." + id, panel),
-                motionSpeedSlider = Slider("motionSpeedSlider." + id, panel, 0f, 4f),
-                motionSpeedText = Text("motionSpeedText." + id, panel),
-                speedEvolutionDropdown = Dropdown("speedEvolutionDropdown." + id, panel),
-                correlationDropdown = Dropdown("correlationDropdown." + id, panel),
-                centerModeDropdown = Dropdown("centerModeDropdown." + id, panel),
-                centerXSlider = Slider("centerXSlider." + id, panel, -4f, 4f),
-                centerYSlider = Slider("centerYSlider." + id, panel, -4f, 4f),
-                centerZSlider = Slider("centerZSlider." + id, panel, -4f, 4f),
             };
             visual.centerMarkerRenderer = visual.centerMarkerTransform.gameObject.AddComponent<MeshRenderer>();
+            if (canvas == null)
+            {
+                return visual;
+            }
+
+            RectTransform panel = Panel("StemPanel." + id, canvas, new Vector2(300f, 240f), new Vector2((index - 1.5f) * 310f, 0f));
+            visual.muteToggle = Toggle("muteToggle." + id, panel, false);
+            visual.motionModeDropdown = Dropdown("motionModeDropdown." + id, panel);
+            visual.trajectorySelectionText = Text("trajectorySelectionText." + id, panel);
+            visual.localIntensitySlider = Slider("localIntensitySlider." + id, panel, 0f, 4f);
+            visual.localIntensityText = Text("localIntensityText." + id, panel);
+            visual.motionSpeedSlider = Slider("motionSpeedSlider." + id, panel, 0f, 4f);
+            visual.motionSpeedText = Text("motionSpeedText." + id, panel);
+            visual.speedEvolutionDropdown = Dropdown("speedEvolutionDropdown." + id, panel);
+            visual.correlationDropdown = Dropdown("correlationDropdown." + id, panel);
+            visual.centerModeDropdown = Dropdown("centerModeDropdown." + id, panel);
+            visual.centerXSlider = Slider("centerXSlider." + id, panel, -4f, 4f);
+            visual.centerYSlider = Slider("centerYSlider." + id, panel, -4f, 4f);
+            visual.centerZSlider = Slider("centerZSlider." + id, panel, -4f, 4f);
             visual.trajectoryPreview = Widget<RealSongTrajectoryPreviewGraphic>("trajectoryPreview." + id, panel, new Vector2(120f, 80f));
             visual.trajectoryPreview.color = Colors[index];
             return visual;

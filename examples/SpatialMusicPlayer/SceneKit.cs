@@ -90,10 +90,11 @@ namespace SpatialMusicPlayer
             return toggle;
         }
 
-        public static Dropdown Dropdown(string name, Transform parent)
+        public static Dropdown Dropdown(string name, Transform parent, params string[] options)
         {
             Dropdown dropdown = Widget<Dropdown>(name, parent);
             dropdown.captionText = Text(name + " Caption", dropdown.transform);
+            dropdown.AddOptions(new System.Collections.Generic.List<string>(options));
             return dropdown;
         }
 

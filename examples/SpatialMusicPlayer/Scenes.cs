@@ -16,6 +16,7 @@ namespace SpatialMusicPlayer
             ["voice-demo"] = DemoScenes.VoiceDemo,
             ["real-song"] = RealSongScenes.RealSong,
             ["rule-player"] = RealSongScenes.RulePlayer,
+            ["android"] = AndroidScene.Build,
         };
 
         public static IEnumerable<string> Names => builders.Keys;

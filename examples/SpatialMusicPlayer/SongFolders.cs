@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using SpatialBehaviorEngine;
+using SpatialBehaviorEngine.Apps.SpatialMusicAndroid;
 using SpatialBehaviorEngine.SpatialMusic;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -17,27 +18,11 @@ namespace SpatialMusicPlayer
         public static readonly string[] ElementIds = { "lead-vocal", "drums", "bass", "other-instruments" };
         public static readonly string[] StemFiles = { "vocals.wav", "drums.wav", "bass.wav", "other.wav" };
 
-        [Serializable]
-        private class Manifest
-        {
-            public string songId = string.Empty;
-            public string displayName = string.Empty;
-            public string analysisFile = "analysis.json";
-            public ManifestStem[] stems = new ManifestStem[0];
-        }
-
-        [Serializable]
-        private class ManifestStem
-        {
-            public string elementId = string.Empty;
-            public string file = string.Empty;
-        }
-
         public static RealSongCatalogEntry Load(string folder)
         {
-            Manifest manifest = JsonUtility.FromJson<Manifest>(File.ReadAllText(Path.Combine(folder, "manifest.json")));
+            var manifest = JsonUtility.FromJson<AndroidProcessedSongManifest>(File.ReadAllText(Path.Combine(folder, "manifest.json")));
             var stems = new List<RealSongStemAsset>();
-            foreach (ManifestStem stem in manifest.stems)
+            foreach (AndroidProcessedStemManifest stem in manifest.stems)
             {
                 string path = Path.Combine(folder, stem.file);
                 AudioClip clip = File.Exists(path) ? AudioDecoder.Load(path, AudioType.WAV, out _) : null;
@@ -83,14 +68,21 @@ namespace SpatialMusicPlayer
             }
 
             File.WriteAllText(Path.Combine(folder, "analysis.json"), JsonUtility.ToJson(Analysis(songId, seconds), true));
-            var manifest = "{\n  \"schemaVersion\": 1,\n  \"processorVersion\": \"spatial-music-catalog-1\",\n  \"separationModel\": \"htdemucs\",\n" +
-                "  \"songId\": \"" + songId + "\",\n  \"displayName\": \"" + displayName + "\",\n  \"analysisFile\": \"analysis.json\",\n  \"stems\": [\n";
+            var manifest = new AndroidProcessedSongManifest
+            {
+                schemaVersion = 1,
+                processorVersion = AndroidPreprocessedSongLibrary.ProcessorVersion,
+                separationModel = AndroidPreprocessedSongLibrary.SeparationModel,
+                songId = songId,
+                displayName = displayName,
+                stems = new AndroidProcessedStemManifest[4]
+            };
             for (int stem = 0; stem < 4; stem++)
             {
-                manifest += "    { \"elementId\": \"" + ElementIds[stem] + "\", \"file\": \"" + StemFiles[stem] + "\" }" + (stem < 3 ? ",\n" : "\n");
+                manifest.stems[stem] = new AndroidProcessedStemManifest { elementId = ElementIds[stem], file = StemFiles[stem] };
             }
 
-            File.WriteAllText(Path.Combine(folder, "manifest.json"), manifest + "  ]\n}\n");
+            File.WriteAllText(Path.Combine(folder, "manifest.json"), JsonUtility.ToJson(manifest, true));
             return folder;
         }
 

@@ -24,6 +24,11 @@ namespace UnityEngine
         private static bool loading;
         private static bool inFrame;
 
+        private static readonly System.Diagnostics.Stopwatch realClock = new System.Diagnostics.Stopwatch();
+
+        /// <summary>When set, frames are paced to the real clock, as Unity runs them, so that background work keeps up.</summary>
+        public static bool RealTime { get; set; }
+
         public static int FrameCount { get; private set; }
         public static double Clock { get; private set; }
 
@@ -40,6 +45,7 @@ namespace UnityEngine
             GUI.Reset();
             FrameCount = 0;
             Clock = 0d;
+            realClock.Restart();
             loading = true;
         }
 
@@ -67,6 +73,11 @@ namespace UnityEngine
             inFrame = true;
             FrameCount++;
             Clock += FrameSeconds;
+            if (RealTime && Clock > realClock.Elapsed.TotalSeconds)
+            {
+                System.Threading.Thread.Sleep(TimeSpan.FromSeconds(Clock - realClock.Elapsed.TotalSeconds));
+            }
+
             List<Behaviour> frame = Ordered(behaviours).ToList();
             foreach (Behaviour behaviour in frame.Where(b => b.isActiveAndEnabled && started.Add(b)))
             {

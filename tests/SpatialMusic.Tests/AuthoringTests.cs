@@ -99,7 +99,7 @@ namespace SpatialMusic.Tests
             Run(player, "click editButton", "set trajectoryNameInput Loop Two", "click clearButton", "drag trajectoryCanvas 0.1 0.1 0.2 0.9", "drag heightCanvas 0 0 1 1", "click applyButton");
             Assert.Equal(2, Controller.GetCustomTrajectoryCount());
 
-            Run(player, "set motionModeDropdown.bass 15", "set motionModeDropdown.drums 14", "set libraryDropdown 1", "click deleteButton");
+            Run(player, "click backButton", "set motionModeDropdown.bass 15", "set motionModeDropdown.drums 14", "click openButton", "set libraryDropdown 1", "click deleteButton");
             Assert.Equal(new[] { "Loop" }, Controller.customTrajectoryLibrary.Select(t => t.name));
             Assert.Equal(RealSongComponentMotionMode.Still, Controller.componentVisuals[2].motionMode);
             Assert.Equal(RealSongComponentMotionMode.Custom, Controller.componentVisuals[1].motionMode);
@@ -113,7 +113,7 @@ namespace SpatialMusic.Tests
             Player player = Start("real-song", song);
             Run(player, "click openButton", "click newButton", "set trajectoryNameInput Arc", "click applyButton", "click closeButton", "click backButton");
             Run(player, "click saveButton");
-            Assert.Equal(string.Empty, Show(player, "recorderStatusText").Split('\n').Skip(1).FirstOrDefault() ?? string.Empty);
+            Assert.Equal(string.Empty, Component<Text>("recorderStatusText").text);
             Run(player, "click playPauseButton", "click recordButton", "wait 2", "click saveButton");
             var recorder = Object.FindAnyObjectByType<SpatialSongPerformanceRecorder>();
             Assert.False(recorder.IsRecording);

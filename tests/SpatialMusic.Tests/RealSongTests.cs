@@ -148,6 +148,8 @@ namespace SpatialMusic.Tests
             Assert.Equal(RealSongSpeedEvolutionMode.Harmonic, bass.speedEvolution);
             Assert.Equal(RealSongMotionCorrelationMode.DrumBeat, bass.correlationMode);
 
+            Assert.Contains("not interactable", string.Join("\n", player.Execute("set centerXSlider.bass 3")));
+            player.Execute("set centerModeDropdown.bass 2").ToList();
             player.Execute("set centerXSlider.bass 3").ToList();
             player.Execute("wait 0.5").ToList();
             Assert.Equal(RealSongMotionCenterMode.Custom, bass.centerMode);

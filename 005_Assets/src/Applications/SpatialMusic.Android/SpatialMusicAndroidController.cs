@@ -820,7 +820,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
                 yield break;
             }
             string runtimeError = string.Empty;
-            if (spatialMusicController == null || !spatialMusicController.AddOrReplaceRuntimeSong(loadedEntry, true, ref runtimeError))
+            if (spatialMusicController == null || !spatialMusicController.AddOrReplaceRuntimeSong(loadedEntry, true, out runtimeError))
             {
                 SetText(deviceSongStatusText, string.IsNullOrWhiteSpace(runtimeError) ? "The spatial runtime could not select this processed song." : runtimeError);
                 yield break;
@@ -943,7 +943,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
 
             PopulateAdvancedMotionOptions();
             int baseMotionCount = Enum.GetValues(typeof(RealSongComponentMotionMode)).Length;
-            int motionValue = visual.motionMode == RealSongComponentMotionMode.CustomTrajectory && visual.activeCustomTrajectoryIndex >= 0
+            int motionValue = visual.motionMode == RealSongComponentMotionMode.Custom && visual.activeCustomTrajectoryIndex >= 0
                 ? baseMotionCount + visual.activeCustomTrajectoryIndex
                 : (int)visual.motionMode;
             advancedMotionDropdown?.SetValueWithoutNotify(motionValue);

@@ -17,6 +17,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
         public const string ProcessorVersion = "spatial-music-catalog-1";
         public const string SeparationModel = "htdemucs";
         public const string PackageExtension = ".spatialmusic";
+        private const string PackagePickerClass = "com.spatialmusic.android.SpatialMusicPackagePicker";
 
         private const long MaximumExtractedBytes = 4294967296;
         private const long MinimumWavBytes = 44;
@@ -250,13 +251,43 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
 
         public static bool TryOpenPackagePicker(out string error)
         {
-            error = "Processed-song package browsing is available in the Android app.";
-            return false;
+            if (Application.platform != RuntimePlatform.Android)
+            {
+                error = "Processed-song package browsing is available in the Android app.";
+                return false;
+            }
+
+            try
+            {
+                using (AndroidJavaClass player = new AndroidJavaClass("com.unity3d.player.UnityPlayer"))
+                using (AndroidJavaObject activity = player.GetStatic<AndroidJavaObject>("currentActivity"))
+                using (AndroidJavaClass picker = new AndroidJavaClass(PackagePickerClass))
+                {
+                    picker.CallStatic("open", activity, PackageExtension, Application.temporaryCachePath);
+                }
+
+                error = string.Empty;
+                return true;
+            }
+            catch (Exception exception)
+            {
+                error = "The package picker could not be opened: " + exception.Message;
+                return false;
+            }
         }
 
+        // The app's Java side leaves "OK|path", "CANCELLED|" or "ERROR|message" once the picker closes.
         public static string ConsumePackagePickerResult()
         {
-            return string.Empty;
+            if (Application.platform != RuntimePlatform.Android)
+            {
+                return string.Empty;
+            }
+
+            using (AndroidJavaClass picker = new AndroidJavaClass(PackagePickerClass))
+            {
+                return picker.CallStatic<string>("consumeResult") ?? string.Empty;
+            }
         }
 
         private static bool ValidateManifest(AndroidProcessedSongManifest manifest, out string error)

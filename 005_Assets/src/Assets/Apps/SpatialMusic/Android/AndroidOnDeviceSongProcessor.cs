@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
-using SpatialBehaviorEngine.Core.Audio;
 
 namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
 {
@@ -311,9 +310,30 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
             return weights;
         }
 
+        // Streaming assets sit in the APK, so the bundled model is copied out through Android's AssetManager.
         private static void EnsureModel(string modelPath)
         {
-            throw new PlatformNotSupportedException("htdemucs runs on Android.");
+            if (File.Exists(modelPath) && new FileInfo(modelPath).Length >= MinimumModelBytes) return;
+            Directory.CreateDirectory(Path.GetDirectoryName(modelPath));
+            string partial = modelPath + ".partial";
+            AndroidJNI.AttachCurrentThread();
+            try
+            {
+                using (var player = new AndroidJavaClass("com.unity3d.player.UnityPlayer"))
+                using (var activity = player.GetStatic<AndroidJavaObject>("currentActivity"))
+                using (var assets = activity.Call<AndroidJavaObject>("getAssets"))
+                using (var input = assets.Call<AndroidJavaObject>("open", Path.GetFileName(modelPath)))
+                using (var output = new AndroidJavaObject("java.io.FileOutputStream", partial))
+                {
+                    input.Call<long>("transferTo", output);
+                    output.Call("close");
+                    input.Call("close");
+                }
+            }
+            finally { AndroidJNI.DetachCurrentThread(); }
+            if (new FileInfo(partial).Length < MinimumModelBytes) { File.Delete(partial); throw new InvalidDataException("The bundled htdemucs model is incomplete."); }
+            if (File.Exists(modelPath)) File.Delete(modelPath);
+            File.Move(partial, modelPath);
         }
 
         private static bool TryGetCachedSong(string persistentPath, string title, AndroidDeviceSongInfo song, out AndroidPreprocessedSongInfo cached)
@@ -349,11 +369,45 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
 
         private static void TryDeleteDirectory(string path) { try { if (Directory.Exists(path)) Directory.Delete(path, true); } catch (Exception) { } }
 
+        // Runs htdemucs_core through ExecuTorch's Java API (org.pytorch.executorch) on the worker thread.
         private sealed class HtdemucsInferenceSession : IDisposable
         {
-            public HtdemucsInferenceSession(string modelPath) { throw new PlatformNotSupportedException("htdemucs runs on Android."); }
-            public void Run(float[] mix, float[] magnitude, out float[] frequencyOutput, out float[] timeOutput) { throw new PlatformNotSupportedException("htdemucs runs on Android."); }
-            public void Dispose() { }
+            private readonly AndroidJavaObject module;
+            public HtdemucsInferenceSession(string modelPath)
+            {
+                AndroidJNI.AttachCurrentThread();
+                using (var moduleClass = new AndroidJavaClass("org.pytorch.executorch.Module"))
+                    module = moduleClass.CallStatic<AndroidJavaObject>("load", modelPath);
+            }
+            public void Run(float[] mix, float[] magnitude, out float[] frequencyOutput, out float[] timeOutput)
+            {
+                using (var tensorClass = new AndroidJavaClass("org.pytorch.executorch.Tensor"))
+                using (var valueClass = new AndroidJavaClass("org.pytorch.executorch.EValue"))
+                using (var mixTensor = tensorClass.CallStatic<AndroidJavaObject>("fromBlob", mix, new long[] { 1, ChannelCount, 343980 }))
+                using (var magnitudeTensor = tensorClass.CallStatic<AndroidJavaObject>("fromBlob", magnitude, new long[] { 1, 4, 2048, 336 }))
+                using (var mixValue = valueClass.CallStatic<AndroidJavaObject>("from", mixTensor))
+                using (var magnitudeValue = valueClass.CallStatic<AndroidJavaObject>("from", magnitudeTensor))
+                {
+                    AndroidJavaObject[] outputs = module.Call<AndroidJavaObject[]>("forward", new object[] { new[] { mixValue, magnitudeValue } });
+                    try
+                    {
+                        if (outputs == null || outputs.Length < 2) throw new InvalidDataException("htdemucs_core returned no frequency and time outputs.");
+                        frequencyOutput = ReadTensor(outputs[0], SourceCount * 4 * 2048 * 336);
+                        timeOutput = ReadTensor(outputs[1], SourceCount * ChannelCount * 343980);
+                    }
+                    finally { foreach (var output in outputs ?? Array.Empty<AndroidJavaObject>()) output?.Dispose(); }
+                }
+            }
+            private static float[] ReadTensor(AndroidJavaObject value, int expectedLength)
+            {
+                using (var tensor = value.Call<AndroidJavaObject>("toTensor"))
+                {
+                    float[] data = tensor.Call<float[]>("getDataAsFloatArray");
+                    if (data == null || data.Length != expectedLength) throw new InvalidDataException("htdemucs_core returned an unexpected output shape.");
+                    return data;
+                }
+            }
+            public void Dispose() { module?.Call("destroy"); module?.Dispose(); AndroidJNI.DetachCurrentThread(); }
         }
 
         private sealed class WaveWriter : IDisposable

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
+using UnityEngine.Android;
 using UnityEngine.Networking;
 
 namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
@@ -39,18 +40,79 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
         private const long MaximumImportBytes = 512L * 1024L * 1024L;
         private const long MinimumSongDurationMilliseconds = 10000L;
 
-        public static bool IsAvailable => false;
-        public static bool HasAudioLibraryPermission() => false;
+        private static readonly string[] MediaColumns =
+        {
+            "_id", "title", "artist", "_display_name", "mime_type", "duration", "_size"
+        };
+
+        public static bool IsAvailable => Application.platform == RuntimePlatform.Android;
+        public static bool HasAudioLibraryPermission() => Permission.HasUserAuthorizedPermission(ReadMediaAudioPermission);
 
         public static void RequestAudioLibraryPermission(Action granted, Action denied)
         {
-            denied?.Invoke();
+            PermissionCallbacks callbacks = new PermissionCallbacks();
+            callbacks.PermissionGranted += permission => granted?.Invoke();
+            callbacks.PermissionDenied += permission => denied?.Invoke();
+            callbacks.PermissionDeniedAndDontAskAgain += permission => denied?.Invoke();
+            Permission.RequestUserPermission(ReadMediaAudioPermission, callbacks);
         }
 
         public static List<AndroidDeviceSongInfo> QueryMusic(int maximumResults, out string error)
         {
             List<AndroidDeviceSongInfo> result = new List<AndroidDeviceSongInfo>();
-            error = "Device music search is available only on Android.";
+            try
+            {
+                using (AndroidJavaObject resolver = GetContentResolver())
+                using (AndroidJavaClass media = new AndroidJavaClass("android.provider.MediaStore$Audio$Media"))
+                using (AndroidJavaClass contentUris = new AndroidJavaClass("android.content.ContentUris"))
+                using (AndroidJavaObject collection = media.GetStatic<AndroidJavaObject>("EXTERNAL_CONTENT_URI"))
+                using (AndroidJavaObject cursor = resolver.Call<AndroidJavaObject>("query", collection, MediaColumns, "is_music != 0", null, "title ASC"))
+                {
+                    if (cursor == null)
+                    {
+                        error = "The device music library could not be opened.";
+                        return result;
+                    }
+
+                    int[] columns = new int[MediaColumns.Length];
+                    for (int index = 0; index < columns.Length; index++)
+                    {
+                        columns[index] = cursor.Call<int>("getColumnIndexOrThrow", MediaColumns[index]);
+                    }
+
+                    while (result.Count < maximumResults && cursor.Call<bool>("moveToNext"))
+                    {
+                        AndroidDeviceSongInfo song = new AndroidDeviceSongInfo
+                        {
+                            mediaId = cursor.Call<long>("getLong", columns[0]),
+                            title = cursor.Call<string>("getString", columns[1]) ?? string.Empty,
+                            artist = cursor.Call<string>("getString", columns[2]) ?? string.Empty,
+                            displayName = cursor.Call<string>("getString", columns[3]) ?? string.Empty,
+                            mimeType = cursor.Call<string>("getString", columns[4]) ?? string.Empty,
+                            durationMilliseconds = cursor.Call<long>("getLong", columns[5]),
+                            sizeBytes = cursor.Call<long>("getLong", columns[6])
+                        };
+                        using (AndroidJavaObject uri = contentUris.CallStatic<AndroidJavaObject>("withAppendedId", collection, song.mediaId))
+                        {
+                            song.contentUri = uri.Call<string>("toString");
+                        }
+
+                        if (IsVisibleInScan(song))
+                        {
+                            result.Add(song);
+                        }
+                    }
+
+                    cursor.Call("close");
+                }
+
+                error = string.Empty;
+            }
+            catch (Exception exception)
+            {
+                error = "Could not search the device music library: " + exception.Message;
+            }
+
             return result;
         }
 
@@ -90,8 +152,60 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
                 Application.temporaryCachePath,
                 "spatialmusic_device_" + song.mediaId + canonicalExtension);
 
-            failed?.Invoke("Device song loading is available only on Android.");
-            yield break;
+            if (!TryCopyContent(song.contentUri, cachePath, out string copyError))
+            {
+                TryDeleteFile(cachePath);
+                failed?.Invoke("Could not read the selected song: " + copyError);
+                yield break;
+            }
+
+            using (UnityWebRequest request = UnityWebRequestMultimedia.GetAudioClip(new Uri(cachePath).AbsoluteUri, audioType))
+            {
+                yield return request.SendWebRequest();
+                AudioClip clip = request.result == UnityWebRequest.Result.Success ? DownloadHandlerAudioClip.GetContent(request) : null;
+                TryDeleteFile(cachePath);
+                if (clip == null)
+                {
+                    failed?.Invoke("The selected song could not be decoded: " + request.error);
+                    yield break;
+                }
+
+                completed?.Invoke(clip);
+            }
+        }
+
+        private static bool TryCopyContent(string contentUri, string path, out string error)
+        {
+            try
+            {
+                using (AndroidJavaObject resolver = GetContentResolver())
+                using (AndroidJavaClass uriClass = new AndroidJavaClass("android.net.Uri"))
+                using (AndroidJavaObject uri = uriClass.CallStatic<AndroidJavaObject>("parse", contentUri))
+                using (AndroidJavaObject input = resolver.Call<AndroidJavaObject>("openInputStream", uri))
+                using (AndroidJavaObject output = new AndroidJavaObject("java.io.FileOutputStream", path))
+                {
+                    input.Call<long>("transferTo", output);
+                    output.Call("close");
+                    input.Call("close");
+                }
+
+                error = string.Empty;
+                return true;
+            }
+            catch (Exception exception)
+            {
+                error = exception.Message;
+                return false;
+            }
+        }
+
+        private static AndroidJavaObject GetContentResolver()
+        {
+            using (AndroidJavaClass player = new AndroidJavaClass("com.unity3d.player.UnityPlayer"))
+            using (AndroidJavaObject activity = player.GetStatic<AndroidJavaObject>("currentActivity"))
+            {
+                return activity.Call<AndroidJavaObject>("getContentResolver");
+            }
         }
 
         private static void TryDeleteFile(string path)
