@@ -48,7 +48,15 @@ namespace SpatialMusicPlayer
                     UnityEngine.InputSystem.Mouse.current.SetState(false, false, false, Vector2.zero, 0f);
                     break;
                 case "pick":
-                    AndroidDevice.AnswerPicker(argument == "cancel" ? null : argument.Split(';')[0]);
+                    if (Application.platform == RuntimePlatform.Android)
+                    {
+                        AndroidDevice.AnswerPicker(argument == "cancel" ? null : argument.Split(';')[0]);
+                    }
+                    else
+                    {
+                        comdlg32_answer(argument == "cancel" ? null : argument);
+                    }
+
                     break;
                 case "permission":
                     AndroidDevice.AnswerPermission(argument != "deny");
@@ -69,6 +77,10 @@ namespace SpatialMusicPlayer
         {
             return Engine.AllObjects().FirstOrDefault(o => o.name == name && o.activeInHierarchy) ?? Engine.Find(name);
         }
+
+        /// <summary>The comdlg32 stand-in's answer to the next Open or Save dialog (null cancels it).</summary>
+        [System.Runtime.InteropServices.DllImport("comdlg32", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        private static extern void comdlg32_answer(string paths);
 
         private GameObject lastClicked;
         private float lastClickTime;
@@ -247,6 +259,15 @@ namespace SpatialMusicPlayer
                 if (detail != null)
                 {
                     yield return "  " + detail;
+                }
+            }
+
+            foreach (Transform child in target.GetComponentsInChildren<Transform>(false).Where(t => t.gameObject != target))
+            {
+                string detail = Describe(child.gameObject);
+                if (detail != null)
+                {
+                    yield return "  " + child.name + ": " + detail;
                 }
             }
         }

@@ -92,8 +92,8 @@ namespace SpatialMusicPlayer
             orbit.helpText = Text("orbitHelpText", playbackPage);
 
             RealSongSongImportButton import = Add<RealSongSongImportButton>("RealSongSongImportButton", Vector3.zero);
-            import.importButton = Button("importButton", playbackPage);
-            import.statusText = Text("importStatusText", playbackPage);
+            import.importButton = Button("importButton", canvas);
+            import.statusText = Text("importStatusText", canvas);
             return controller;
         }
 

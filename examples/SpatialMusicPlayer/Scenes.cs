@@ -17,6 +17,7 @@ namespace SpatialMusicPlayer
             ["real-song"] = RealSongScenes.RealSong,
             ["rule-player"] = RealSongScenes.RulePlayer,
             ["android"] = AndroidScene.Build,
+            ["desktop"] = DesktopScene.Build,
         };
 
         public static IEnumerable<string> Names => builders.Keys;

@@ -51,6 +51,7 @@ namespace UnityEngine
                 IndentSize = 4,
                 TypeInfoResolver = resolver,
                 NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals,
+                Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
             };
         }
 

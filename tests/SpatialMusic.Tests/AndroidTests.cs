@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Threading;
 using SpatialBehaviorEngine.Apps.SpatialMusicAndroid;
 using SpatialBehaviorEngine.SpatialMusic.Authoring;
 using SpatialMusicPlayer;
@@ -100,16 +99,8 @@ namespace SpatialMusic.Tests
             Player player = StartPhone();
             Run(player, "click songsButton", "click songSlotButton1");
             Assert.Contains("Song B", Show(player, "processingRowTitle0"));
-            DateTime deadline = DateTime.UtcNow.AddSeconds(120);
-            string status;
-            while (!(status = Show(player, "processingRowStatus0")).Contains("READY") && DateTime.UtcNow < deadline)
-            {
-                Assert.DoesNotContain("FAILED", status);
-                Run(player, "wait 0.2");
-                Thread.Sleep(100);
-            }
-
-            Assert.Contains("100%  ·  READY TO PLAY", status);
+            WaitUntil(player, () => Show(player, "processingRowStatus0").Contains("READY") || Show(player, "processingRowStatus0").Contains("FAILED"));
+            Assert.Contains("100%  ·  READY TO PLAY", Show(player, "processingRowStatus0"));
             string library = Path.Combine(Application.persistentDataPath, "SpatialMusicProcessedSongs");
             string folder = Assert.Single(Directory.GetDirectories(library));
             Assert.Equal(new[] { "analysis.json", "bass.wav", "drums.wav", "manifest.json", "other.wav", "vocals.wav" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(f => f));

@@ -27,6 +27,19 @@ namespace SpatialMusic.Tests
 
         internal static Vector3 Position(string name) => SpatialMusicPlayer.Player.Find(name).transform.position;
 
+        /// <summary>Runs frames until the condition holds, giving background work (a worker process or thread) real time.</summary>
+        internal static void WaitUntil(Player player, System.Func<bool> condition, int seconds = 120)
+        {
+            System.DateTime deadline = System.DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition() && System.DateTime.UtcNow < deadline)
+            {
+                player.Execute("wait 0.2").ToList();
+                System.Threading.Thread.Sleep(50);
+            }
+
+            Assert.True(condition(), "timed out waiting");
+        }
+
         internal static RealSongSpatialMusicDemoController Controller => Object.FindAnyObjectByType<RealSongSpatialMusicDemoController>();
 
         [Fact]

@@ -557,7 +557,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicDesktop
             if (!spatialMusicController.AddOrReplaceRuntimeSong(
                 loadedEntry,
                 !hadExistingSong,
-                ref bindError))
+                out bindError))
             {
                 SetImportStatus("Processed stems could not be bound:\n" + bindError);
                 CompleteFailedJob(completedJob, bindError);

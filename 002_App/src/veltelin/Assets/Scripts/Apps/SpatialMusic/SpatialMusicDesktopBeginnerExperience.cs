@@ -230,8 +230,8 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicDesktop
             spatialMusicController.SetAuthoringOverrides(
                 Mathf.Lerp(0.58f, 1.38f, intensity),
                 0f,
-                unifyMotion: comfort >= 0.55f,
-                rebuildTargets: true);
+                conservativeMode: comfort >= 0.55f,
+                lockMainMelody: true);
             UpdateShapeLabels();
         }
 
@@ -667,11 +667,11 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicDesktop
             switch (recipe)
             {
                 case SpatialMusicBeginnerRecipe.GlowStickConcert:
-                    return RealSongComponentMotionMode.Beat;
+                    return RealSongComponentMotionMode.GlowStick;
                 case SpatialMusicBeginnerRecipe.DreamyOrbit:
                     return RealSongComponentMotionMode.Custom;
                 default:
-                    return RealSongComponentMotionMode.Vocal;
+                    return RealSongComponentMotionMode.HarmonicAxis;
             }
         }
 
