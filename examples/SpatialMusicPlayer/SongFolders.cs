@@ -15,8 +15,8 @@ namespace SpatialMusicPlayer
     /// </summary>
     public static class SongFolders
     {
-        public static readonly string[] ElementIds = { "lead-vocal", "drums", "bass", "other-instruments" };
-        public static readonly string[] StemFiles = { "vocals.wav", "drums.wav", "bass.wav", "other.wav" };
+        public static readonly string[] ElementIds = SeparationWorker.Program.ElementIds;
+        public static readonly string[] StemFiles = SeparationWorker.Program.StemFiles;
 
         public static RealSongCatalogEntry Load(string folder)
         {
@@ -68,21 +68,7 @@ namespace SpatialMusicPlayer
             }
 
             File.WriteAllText(Path.Combine(folder, "analysis.json"), JsonUtility.ToJson(Analysis(songId, seconds), true));
-            var manifest = new AndroidProcessedSongManifest
-            {
-                schemaVersion = 1,
-                processorVersion = AndroidPreprocessedSongLibrary.ProcessorVersion,
-                separationModel = AndroidPreprocessedSongLibrary.SeparationModel,
-                songId = songId,
-                displayName = displayName,
-                stems = new AndroidProcessedStemManifest[4]
-            };
-            for (int stem = 0; stem < 4; stem++)
-            {
-                manifest.stems[stem] = new AndroidProcessedStemManifest { elementId = ElementIds[stem], file = StemFiles[stem] };
-            }
-
-            File.WriteAllText(Path.Combine(folder, "manifest.json"), JsonUtility.ToJson(manifest, true));
+            SeparationWorker.Program.WriteManifest(folder, songId, displayName, "generated");
             return folder;
         }
 
@@ -120,27 +106,6 @@ namespace SpatialMusicPlayer
             };
         }
 
-        public static void WriteWav(string path, float[] samples, int rate, int channels = 1)
-        {
-            using (var writer = new BinaryWriter(File.Create(path)))
-            {
-                writer.Write("RIFF"u8.ToArray());
-                writer.Write(36 + samples.Length * 2);
-                writer.Write("WAVEfmt "u8.ToArray());
-                writer.Write(16);
-                writer.Write((short)1);
-                writer.Write((short)channels);
-                writer.Write(rate);
-                writer.Write(rate * channels * 2);
-                writer.Write((short)(channels * 2));
-                writer.Write((short)16);
-                writer.Write("data"u8.ToArray());
-                writer.Write(samples.Length * 2);
-                foreach (float sample in samples)
-                {
-                    writer.Write((short)Math.Round(Mathf.Clamp(sample, -1f, 1f) * 32767f));
-                }
-            }
-        }
+        public static void WriteWav(string path, float[] samples, int rate) => SeparationWorker.WaveFile.Write(path, samples, rate, 1);
     }
 }

@@ -16,8 +16,8 @@ namespace SeparationWorker
     public static class Program
     {
         private const int SampleRate = 44100;
-        private static readonly string[] StemFiles = { "vocals.wav", "drums.wav", "bass.wav", "other.wav" };
-        private static readonly string[] ElementIds = { "lead-vocal", "drums", "bass", "other-instruments" };
+        public static readonly string[] StemFiles = { "vocals.wav", "drums.wav", "bass.wav", "other.wav" };
+        public static readonly string[] ElementIds = { "lead-vocal", "drums", "bass", "other-instruments" };
 
         [Serializable]
         private sealed class Job
@@ -84,23 +84,7 @@ namespace SeparationWorker
 
                 Send("job_progress", job.jobId, 0.85f, "Analyzing separated stems…");
                 File.WriteAllText(Path.Combine(folder, "analysis.json"), JsonUtility.ToJson(AndroidOnDeviceMusicAnalyzer.Analyze(folder, songId), true));
-                var manifest = new AndroidProcessedSongManifest
-                {
-                    schemaVersion = 1,
-                    processorVersion = AndroidPreprocessedSongLibrary.ProcessorVersion,
-                    separationModel = AndroidPreprocessedSongLibrary.SeparationModel,
-                    songId = songId,
-                    displayName = title,
-                    sourceFingerprint = new FileInfo(job.sourcePath).Length + "-" + File.GetLastWriteTimeUtc(job.sourcePath).Ticks,
-                    stems = new AndroidProcessedStemManifest[StemFiles.Length]
-                };
-                for (int stem = 0; stem < StemFiles.Length; stem++)
-                {
-                    manifest.stems[stem] = new AndroidProcessedStemManifest { elementId = ElementIds[stem], file = StemFiles[stem] };
-                }
-
-                string manifestPath = Path.Combine(folder, "manifest.json");
-                File.WriteAllText(manifestPath, JsonUtility.ToJson(manifest, true));
+                string manifestPath = WriteManifest(folder, songId, title, new FileInfo(job.sourcePath).Length + "-" + File.GetLastWriteTimeUtc(job.sourcePath).Ticks);
                 var completed = new SpatialMusicProcessorEvent { type = "job_completed", jobId = job.jobId, progress = 1f, message = "Separated " + title + ".", manifestPath = manifestPath };
                 if (!string.IsNullOrEmpty(job.manifestPath))
                 {
@@ -115,6 +99,29 @@ namespace SeparationWorker
             {
                 Send("job_failed", job.jobId, 0f, null, "Separation failed: " + exception.Message);
             }
+        }
+
+        /// <summary>Writes manifest.json as the Android song library reads it; returns its path.</summary>
+        public static string WriteManifest(string folder, string songId, string displayName, string fingerprint)
+        {
+            var manifest = new AndroidProcessedSongManifest
+            {
+                schemaVersion = 1,
+                processorVersion = AndroidPreprocessedSongLibrary.ProcessorVersion,
+                separationModel = AndroidPreprocessedSongLibrary.SeparationModel,
+                songId = songId,
+                displayName = displayName,
+                sourceFingerprint = fingerprint,
+                stems = new AndroidProcessedStemManifest[StemFiles.Length]
+            };
+            for (int stem = 0; stem < StemFiles.Length; stem++)
+            {
+                manifest.stems[stem] = new AndroidProcessedStemManifest { elementId = ElementIds[stem], file = StemFiles[stem] };
+            }
+
+            string manifestPath = Path.Combine(folder, "manifest.json");
+            File.WriteAllText(manifestPath, JsonUtility.ToJson(manifest, true));
+            return manifestPath;
         }
 
         private static void Send(string type, string jobId, float progress, string message, string error = "")

@@ -51,14 +51,6 @@ namespace SpatialMusic.Tests
             SongFolders.WriteWav(path, samples, rate);
         }
 
-        private static void Run(Player player, params string[] commands)
-        {
-            foreach (string command in commands)
-            {
-                player.Execute(command).ToList();
-            }
-        }
-
         private static RealSongSpatialMusicDemoController Runtime => Controller;
 
         [Fact]

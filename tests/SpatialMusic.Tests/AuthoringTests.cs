@@ -12,16 +12,6 @@ namespace SpatialMusic.Tests
 {
     public class AuthoringTests
     {
-        private static void Run(Player player, params string[] commands)
-        {
-            foreach (string command in commands)
-            {
-                player.Execute(command).ToList();
-            }
-        }
-
-        private static T Component<T>(string name) => SpatialMusicPlayer.Player.Find(name).GetComponent<T>();
-
         [Fact]
         public void EachPaintingToolDrawsItsShapeAndTheEraserSplitsAStroke()
         {

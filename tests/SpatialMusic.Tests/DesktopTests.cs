@@ -23,14 +23,6 @@ namespace SpatialMusic.Tests
             return Path.Combine(folder, "vocals.wav");
         }
 
-        private static void Run(Player player, params string[] commands)
-        {
-            foreach (string command in commands)
-            {
-                player.Execute(command).ToList();
-            }
-        }
-
         private static string Rows() => string.Join("\n", Object.FindObjectsByType<SpatialMusicImportQueueRowView>(FindObjectsInactive.Exclude)
             .Select(r => r.songNameText.text + " " + r.statusText.text));
 
@@ -68,8 +60,6 @@ namespace SpatialMusic.Tests
             Run(player, "click playButton");
             Assert.Contains("Playback paused.", Show(player, "statusText"));
         }
-
-        private static T Component<T>(string name) => SpatialMusicPlayer.Player.Find(name).GetComponent<T>();
 
         [Fact]
         public void CancelledPicksAndUndecodableFilesAreReported()
@@ -197,8 +187,6 @@ namespace SpatialMusic.Tests
             Assert.Equal("ボーカルを近づける", FindText("bringSingerCloserButton Label"));
             Assert.NotNull(Component<Text>("bringSingerCloserButton Label").font);
         }
-
-        private static string FindText(string name) => SpatialMusicPlayer.Player.Find(name).GetComponent<Text>().text;
 
         [Fact]
         public void ProcessorReportsAMissingSettingAndAWorkerThatStops()

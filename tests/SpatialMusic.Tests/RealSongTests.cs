@@ -27,6 +27,18 @@ namespace SpatialMusic.Tests
 
         internal static Vector3 Position(string name) => SpatialMusicPlayer.Player.Find(name).transform.position;
 
+        internal static void Run(Player player, params string[] commands)
+        {
+            foreach (string command in commands)
+            {
+                player.Execute(command).ToList();
+            }
+        }
+
+        internal static T Component<T>(string name) => SpatialMusicPlayer.Player.Find(name).GetComponent<T>();
+
+        internal static string FindText(string name) => Component<UnityEngine.UI.Text>(name).text;
+
         /// <summary>Runs frames until the condition holds, giving background work (a worker process or thread) real time.</summary>
         internal static void WaitUntil(Player player, System.Func<bool> condition, int seconds = 120)
         {
