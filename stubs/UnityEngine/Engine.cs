@@ -32,9 +32,14 @@ namespace UnityEngine
         public static int FrameCount { get; private set; }
         public static double Clock { get; private set; }
 
-        /// <summary>Clears every object and restarts the clock; components added until EndScene are woken together, as a loaded scene is.</summary>
+        /// <summary>Unloads the scene that is loaded (OnDisable, OnDestroy) and restarts the clock; components added until EndScene are woken together, as a loaded scene is.</summary>
         public static void BeginScene()
         {
+            foreach (GameObject gameObject in objects.Where(o => o.transform.parent == null).ToList())
+            {
+                DestroyNow(gameObject);
+            }
+
             objects.Clear();
             behaviours.Clear();
             awoken.Clear();
