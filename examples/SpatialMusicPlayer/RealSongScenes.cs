@@ -207,6 +207,7 @@ namespace SpatialMusicPlayer
                 string id = SongFolders.ElementIds[i];
                 GameObject body = Object("Stem." + id, new Vector3((i - 1.5f) * 1.5f, 1f, 3f));
                 AudioSource source = body.AddComponent<AudioSource>();
+                source.playOnAwake = false;
                 source.clip = song?.FindStem(id);
                 player.stemBindings[i] = new SpatialMusicStemBinding { elementId = id, audioSource = source, behaviorApplier = body.AddComponent<SpatialBehaviorApplier>() };
             }
