@@ -174,6 +174,35 @@ namespace SpatialMusic.Tests
         }
 
         [Fact]
+        public void AShortBundledModelFailsTheSongInsteadOfRunning()
+        {
+            Player player = StartPhone();
+            using (FileStream model = File.OpenWrite(Path.Combine(Application.streamingAssetsPath, "htdemucs_core.pte")))
+            {
+                model.SetLength(1024);
+            }
+
+            Run(player, "click songsButton", "click songSlotButton0");
+            WaitUntil(player, () => Show(player, "processingRowStatus0").Contains("FAILED"));
+            Assert.Contains("The bundled htdemucs model is incomplete.", Show(player, "processingRowStatus0"));
+            Assert.Empty(AndroidPreprocessedSongLibrary.Query(out _));
+        }
+
+        [Fact]
+        public void ProcessedFoldersFromAnotherPipelineOrWithoutAStemAreRefused()
+        {
+            string folder = SongFolder("checked-song");
+            Assert.True(AndroidPreprocessedSongLibrary.TryReadSongDirectory(folder, out _, out string error), error);
+            File.Delete(Path.Combine(folder, "drums.wav"));
+            Assert.False(AndroidPreprocessedSongLibrary.TryReadSongDirectory(folder, out _, out error));
+            Assert.Equal("The package is missing a non-empty 'drums' WAV stem.", error);
+            string manifest = Path.Combine(folder, "manifest.json");
+            File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("htdemucs", "spleeter"));
+            Assert.False(AndroidPreprocessedSongLibrary.TryReadSongDirectory(folder, out _, out error));
+            Assert.Contains("not processed with the same htdemucs pipeline", error);
+        }
+
+        [Fact]
         public void ScanFilterKeepsOnlyLongEnoughSupportedSongs()
         {
             AndroidDeviceSongInfo Song(string name, string mime, long ms = 60000, long size = 1000) => new AndroidDeviceSongInfo { displayName = name, mimeType = mime, durationMilliseconds = ms, sizeBytes = size };

@@ -11,6 +11,20 @@ using static SpatialMusic.Tests.RealSongTests;
 
 namespace SpatialMusic.Tests
 {
+    internal static class IEnumeratorRunner
+    {
+        public static void Run(System.Collections.IEnumerator routine)
+        {
+            while (routine.MoveNext())
+            {
+                if (routine.Current is System.Collections.IEnumerator nested)
+                {
+                    Run(nested);
+                }
+            }
+        }
+    }
+
     public class DesktopTests
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "spatial-tests", "desktop-" + Path.GetRandomFileName());
@@ -77,6 +91,10 @@ namespace SpatialMusic.Tests
             Assert.Contains("Song processing failed: | Could not decode broken.mp3", Show(player, "statusText"));
             Assert.Contains("active=False", Show(player, "firstSongBlockingOverlay"));
             Assert.Empty(Controller.availableSongs);
+
+            string failure = null;
+            IEnumeratorRunner.Run(SpatialMusicRuntimeSongLoader.Load(Path.Combine(root, "gone", "manifest.json"), entry => { }, error => failure = error));
+            Assert.Equal("The processed-song folder does not exist.", failure);
         }
 
         [Fact]
