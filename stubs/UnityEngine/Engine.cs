@@ -29,7 +29,6 @@ namespace UnityEngine
         /// <summary>When set, frames are paced to the real clock, as Unity runs them, so that background work keeps up.</summary>
         public static bool RealTime { get; set; }
 
-        public static int FrameCount { get; private set; }
         public static double Clock { get; private set; }
 
         /// <summary>Unloads the scene that is loaded (OnDisable, OnDestroy) and restarts the clock; components added until EndScene are woken together, as a loaded scene is.</summary>
@@ -48,7 +47,6 @@ namespace UnityEngine
             coroutines.Clear();
             pendingDestroy.Clear();
             GUI.Reset();
-            FrameCount = 0;
             Clock = 0d;
             realClock.Restart();
             loading = true;
@@ -76,7 +74,6 @@ namespace UnityEngine
         public static void RunFrame()
         {
             inFrame = true;
-            FrameCount++;
             Clock += FrameSeconds;
             if (RealTime && Clock > realClock.Elapsed.TotalSeconds)
             {
@@ -518,8 +515,6 @@ namespace UnityEngine
         public static float deltaTime => Engine.FrameSeconds;
         public static float unscaledTime => (float)Engine.Clock;
         public static float unscaledDeltaTime => Engine.FrameSeconds;
-        public static float realtimeSinceStartup => (float)Engine.Clock;
-        public static int frameCount => Engine.FrameCount;
     }
 
     public enum RuntimePlatform
@@ -584,7 +579,6 @@ namespace UnityEngine
 
         public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out string value) && int.TryParse(value, out int result) ? result : defaultValue;
         public static void SetInt(string key, int value) => Values[key] = value.ToString();
-        public static bool HasKey(string key) => Values.ContainsKey(key);
 
         public static void Save()
         {
@@ -725,13 +719,5 @@ namespace UnityEngine
         }
 
         public float min { get; }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class TextAreaAttribute : Attribute
-    {
-        public TextAreaAttribute(int minLines, int maxLines)
-        {
-        }
     }
 }

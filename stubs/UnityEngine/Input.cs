@@ -14,7 +14,6 @@ namespace UnityEngine.InputSystem
     public class Pointer
     {
         public DeltaControl delta { get; protected set; } = new DeltaControl();
-        public Vector2Control position { get; protected set; } = new Vector2Control();
     }
 
     public class Mouse : Pointer

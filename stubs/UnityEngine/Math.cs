@@ -81,8 +81,6 @@ namespace UnityEngine
         }
 
         public static float SqrMagnitude(Vector3 vector) => vector.sqrMagnitude;
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
@@ -203,8 +201,6 @@ namespace UnityEngine
         }
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        public static Color black => new Color(0f, 0f, 0f, 1f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
         public static Color cyan => new Color(0f, 1f, 1f, 1f);
         public static Color magenta => new Color(1f, 0f, 1f, 1f);
         public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
@@ -287,7 +283,6 @@ namespace UnityEngine
         }
 
         public Vector2 size => new Vector2(width, height);
-        public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
     }
 
     public struct Mathf
@@ -362,11 +357,6 @@ namespace UnityEngine
         public static int Range(int minInclusive, int maxExclusive)
         {
             return maxExclusive <= minInclusive ? minInclusive : Generator.Next(minInclusive, maxExclusive);
-        }
-
-        public static float Range(float minInclusive, float maxInclusive)
-        {
-            return minInclusive + (float)Generator.NextDouble() * (maxInclusive - minInclusive);
         }
     }
 }

@@ -112,7 +112,6 @@ namespace UnityEngine
 
         public Transform transform { get; private set; }
         public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public GameObject gameObject => this;
@@ -358,8 +357,6 @@ namespace UnityEngine
                 parentTransform.children.Add(this);
             }
         }
-
-        public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
 
         internal virtual Vector3 GetLocalPosition() => storedLocalPosition;
         internal virtual void SetLocalPosition(Vector3 value) => storedLocalPosition = value;

@@ -8,8 +8,6 @@ namespace UnityEngine
 {
     public sealed class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
-
         public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsInactive.Exclude).FirstOrDefault(c => c.enabled && c.tag == "MainCamera");
     }
 
@@ -61,7 +59,6 @@ namespace UnityEngine
             positions[index] = position;
         }
 
-        public Vector3 GetPosition(int index) => positions[index];
     }
 
     public sealed class TrailRenderer : Renderer
@@ -76,8 +73,6 @@ namespace UnityEngine
         private readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
 
         public void SetColor(string name, Color value) => colors[name] = value;
-        public Color GetColor(string name) => colors.TryGetValue(name, out Color value) ? value : Color.clear;
-        public bool isEmpty => colors.Count == 0;
 
         internal void CopyFrom(MaterialPropertyBlock other)
         {

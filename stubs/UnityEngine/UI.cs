@@ -171,18 +171,10 @@ namespace UnityEngine.EventSystems
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton
-        {
-            Left,
-            Right,
-            Middle
-        }
-
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public Vector2 pressPosition { get; set; }
         public int clickCount { get; set; }
-        public InputButton button { get; set; }
         public Camera pressEventCamera { get; set; }
     }
 
@@ -230,7 +222,6 @@ namespace UnityEngine.UI
         private readonly List<int> indices = new List<int>();
 
         public int currentVertCount => positions.Count;
-        public int currentIndexCount => indices.Count;
 
         /// <summary>Stand-in only: the vertices added since the last Clear.</summary>
         public IReadOnlyList<Vector3> Positions => positions;
@@ -287,8 +278,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual void SetAllDirty() => SetVerticesDirty();
-
         protected override void OnEnable()
         {
             base.OnEnable();
@@ -335,7 +324,6 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public float fillAmount { get; set; } = 1f;
     }
 
     public struct ColorBlock
@@ -343,10 +331,8 @@ namespace UnityEngine.UI
         public Color normalColor { get; set; }
         public Color highlightedColor { get; set; }
         public Color pressedColor { get; set; }
-        public Color selectedColor { get; set; }
-        public Color disabledColor { get; set; }
 
-        public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white, disabledColor = Color.white };
+        public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white };
     }
 
     public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler
@@ -466,8 +452,6 @@ namespace UnityEngine.UI
             set => Set(value, true);
         }
 
-        public float normalizedValue => Mathf.Approximately(minValueField, maxValueField) ? 0f : Mathf.InverseLerp(minValueField, maxValueField, value);
-
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
         private void Set(float input, bool sendCallback)
@@ -580,16 +564,10 @@ namespace UnityEngine.UI
         {
         }
 
-        public class SubmitEvent : UnityEvent<string>
-        {
-        }
-
         private string textValue = string.Empty;
 
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public Text textComponent { get; set; }
-        public Graphic placeholder { get; set; }
 
         public string text
         {

@@ -51,8 +51,6 @@ namespace SpatialMusic.Tests
             SongFolders.WriteWav(path, samples, rate);
         }
 
-        private static RealSongSpatialMusicDemoController Runtime => Controller;
-
         [Fact]
         public void ScanningListsSearchesAndPagesTheVisibleDeviceSongs()
         {
@@ -104,7 +102,7 @@ namespace SpatialMusic.Tests
             Assert.Contains("Song B | ON-DEVICE LIBRARY · HTDEMUCS", Show(player, "songSlotLabel0"));
             Run(player, "click songSlotButton0", "wait 0.5");
             Assert.Contains("Song B", Show(player, "songTitleText"));
-            Assert.Equal(10.5f, Runtime.componentVisuals[1].stemAudioSource.clip.length, 1);
+            Assert.Equal(10.5f, Controller.componentVisuals[1].stemAudioSource.clip.length, 1);
             Run(player, "click playButton", "wait 2");
             Assert.Contains("00:01 / 00:10", Show(player, "playbackTimeText"));
             Assert.Contains("PAUSE", Show(player, "playButtonText"));
@@ -137,35 +135,35 @@ namespace SpatialMusic.Tests
         public void ModesShapeSlidersSpatialToggleAndAdvancedEditingDriveTheRuntime()
         {
             Player player = StartPhone();
-            Runtime.AddOrReplaceRuntimeSong(SongFolders.Load(SongFolder()), true, out string reason);
+            Controller.AddOrReplaceRuntimeSong(SongFolders.Load(SongFolder()), true, out string reason);
             Assert.Equal(string.Empty, reason);
 
             Run(player, "click concertPresetButton");
-            Assert.Equal(RealSongRuleProfile.GlowStick, Runtime.selectedRule);
+            Assert.Equal(RealSongRuleProfile.GlowStick, Controller.selectedRule);
             Assert.Contains("active=False", Show(player, "setupPanel"));
             Run(player, "click modesButton", "click dreamyPresetButton");
-            Assert.Equal(RealSongRuleProfile.Immersive, Runtime.selectedRule);
+            Assert.Equal(RealSongRuleProfile.Immersive, Controller.selectedRule);
             Run(player, "click modesButton", "click singerPresetButton");
-            Assert.Equal(RealSongRuleProfile.VocalFocus, Runtime.selectedRule);
+            Assert.Equal(RealSongRuleProfile.VocalFocus, Controller.selectedRule);
 
             Run(player, "click trajectoryButton", "set voiceDistanceSlider 1", "set movementSlider 1", "set energySlider 0", "set comfortSlider 0");
-            Assert.Equal(4.25f, Runtime.componentVisuals[0].customCenterLocalPosition.z, 3);
-            Assert.Equal(2.35f, Runtime.componentVisuals[2].motionSpeed, 3);
-            Assert.Equal(0.45f, Runtime.componentVisuals[3].localIntensity, 3);
+            Assert.Equal(4.25f, Controller.componentVisuals[0].customCenterLocalPosition.z, 3);
+            Assert.Equal(2.35f, Controller.componentVisuals[2].motionSpeed, 3);
+            Assert.Equal(0.45f, Controller.componentVisuals[3].localIntensity, 3);
 
             Run(player, "click spatialPreviewButton");
             Assert.Contains("SPATIAL OFF", Show(player, "spatialPreviewButton"));
-            Assert.All(Runtime.componentVisuals, v => Assert.Equal(0f, v.stemAudioSource.spatialBlend));
+            Assert.All(Controller.componentVisuals, v => Assert.Equal(0f, v.stemAudioSource.spatialBlend));
             Run(player, "click spatialPreviewButton");
-            Assert.True(Runtime.componentVisuals[0].stemAudioSource.spatialBlend > 0.5f);
+            Assert.True(Controller.componentVisuals[0].stemAudioSource.spatialBlend > 0.5f);
 
             Run(player, "click advancedBandButton1", "click advancedMuteButton");
             Assert.Contains("EDIT DRUMS", Show(player, "advancedBandTitleText"));
-            Assert.True(Runtime.componentVisuals[1].stemAudioSource.mute);
+            Assert.True(Controller.componentVisuals[1].stemAudioSource.mute);
             Assert.Contains("UNMUTE COMPONENT", Show(player, "advancedMuteButtonText"));
             Run(player, "set advancedMotionDropdown " + (int)RealSongComponentMotionMode.Corkscrew3D, "set advancedIntensitySlider 2", "set advancedSpeedSlider 2.5",
                 "set advancedSpeedEvolutionDropdown 1", "set advancedCorrelationDropdown 3", "set advancedCenterModeDropdown 2", "set advancedCenterYSlider 1.5");
-            RealSongComponentVisual drums = Runtime.componentVisuals[1];
+            RealSongComponentVisual drums = Controller.componentVisuals[1];
             Assert.Equal(RealSongComponentMotionMode.Corkscrew3D, drums.motionMode);
             Assert.Equal((2f, 2.5f), (drums.localIntensity, drums.motionSpeed));
             Assert.Equal((RealSongSpeedEvolutionMode.Harmonic, RealSongMotionCorrelationMode.Rhythm), (drums.speedEvolution, drums.correlationMode));

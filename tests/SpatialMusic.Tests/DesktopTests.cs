@@ -40,12 +40,12 @@ namespace SpatialMusic.Tests
         private static string Rows() => string.Join("\n", Object.FindObjectsByType<SpatialMusicImportQueueRowView>(FindObjectsInactive.Exclude)
             .Select(r => r.songNameText.text + " " + r.statusText.text));
 
-        private static Player ImportTwo(DesktopTests test, out string first)
+        private Player ImportTwo(out string first)
         {
-            Player player = test.StartDesktop();
-            first = test.Song("Alpha");
+            Player player = StartDesktop();
+            first = Song("Alpha");
             string second = Path.Combine(Path.GetDirectoryName(first), "Beta.wav");
-            File.Copy(test.Song("Beta"), second);
+            File.Copy(Song("Beta"), second);
             Run(player, "pick " + first + ";" + second, "click importButton");
             return player;
         }
@@ -53,7 +53,7 @@ namespace SpatialMusic.Tests
         [Fact]
         public void TwoSongsImportThroughTheWorkerAndTheFirstIsSelectedAndPlays()
         {
-            Player player = ImportTwo(this, out string first);
+            Player player = ImportTwo(out string first);
             Assert.Contains("2 songs added to the processing queue.", Show(player, "statusText"));
             Assert.Contains("active=True", Show(player, "firstSongBlockingOverlay"));
             Assert.Equal(2, Object.FindObjectsByType<SpatialMusicImportQueueRowView>(FindObjectsInactive.Exclude).Length);
