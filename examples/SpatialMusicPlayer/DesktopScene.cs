@@ -66,6 +66,7 @@ namespace SpatialMusicPlayer
             overlay.gameObject.SetActive(false);
 
             shell.beginnerExperience = Beginner(canvas, shell, runtime, localization, playbackPage);
+            overlay.SetAsLastSibling();
         }
 
         private static SpatialMusicDesktopBeginnerExperience Beginner(RectTransform canvas, SpatialMusicDesktopAuthoringController shell, RealSongSpatialMusicDemoController runtime, SpatialMusicDesktopLocalization localization, GameObject playbackPage)

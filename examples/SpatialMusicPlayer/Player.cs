@@ -106,6 +106,11 @@ namespace SpatialMusicPlayer
                 return name + " takes no clicks";
             }
 
+            if (RaycastBlocker(target) is CanvasGroup blocker)
+            {
+                return name + " is not reached: " + blocker.name + " takes the pointer";
+            }
+
             // As the EventSystem counts them: clicks on one object within 0.3 s make a double click.
             clickCount = target == lastClicked && Time.unscaledTime - lastClickTime < 0.3f ? clickCount + 1 : 1;
             lastClicked = target;
@@ -115,6 +120,28 @@ namespace SpatialMusicPlayer
         }
 
         private static Vector2 Center(GameObject target) => Point(target, 0.5f, 0.5f);
+
+        // As the EventSystem's raycast: a widget in a group that does not block raycasts is not hit, and an active
+        // group drawn above it (later in its canvas) that blocks raycasts over its centre takes the pointer.
+        private static CanvasGroup RaycastBlocker(GameObject target)
+        {
+            Transform[] drawOrder = target.transform.root.GetComponentsInChildren<Transform>();
+            Vector2 point = Center(target);
+            foreach (CanvasGroup group in target.transform.root.GetComponentsInChildren<CanvasGroup>().Where(g => g.enabled))
+            {
+                bool own = target.transform.IsChildOf(group.transform);
+                bool above = !own && !group.transform.IsChildOf(target.transform) && Array.IndexOf(drawOrder, group.transform) > Array.IndexOf(drawOrder, target.transform);
+                Vector2 min = Point(group.gameObject, 0f, 0f);
+                Vector2 max = Point(group.gameObject, 1f, 1f);
+                bool covers = point.x >= min.x && point.x <= max.x && point.y >= min.y && point.y <= max.y;
+                if (own ? !group.blocksRaycasts : above && covers && group.blocksRaycasts)
+                {
+                    return group;
+                }
+            }
+
+            return null;
+        }
 
         private static Vector2 Point(GameObject target, float x, float y)
         {

@@ -38,7 +38,7 @@ namespace SpatialMusicPlayer
             controller.playOnStart = false;
             if (installSongs)
             {
-                controller.availableSongs = options.SongFolders.Select(SongFolders.Load).ToArray();
+                controller.availableSongs = SongFolders.Install(options);
             }
 
             if (!authoringUi)
@@ -199,7 +199,7 @@ namespace SpatialMusicPlayer
         {
             RuleBasedSpatialMusicPlayer player = Add<RuleBasedSpatialMusicPlayer>("RuleBasedSpatialMusicPlayer", Vector3.zero);
             player.playOnStart = false;
-            RealSongCatalogEntry song = options.SongFolders.Select(SongFolders.Load).FirstOrDefault();
+            RealSongCatalogEntry song = SongFolders.Install(options).FirstOrDefault();
             player.analysisJson = song?.analysisJson;
             player.stemBindings = new SpatialMusicStemBinding[4];
             for (int i = 0; i < 4; i++)

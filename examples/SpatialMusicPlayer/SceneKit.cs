@@ -8,6 +8,9 @@ namespace SpatialMusicPlayer
     /// <summary>Creates the GameObjects and widgets of a scene, named after the fields they fill.</summary>
     public static class SceneKit
     {
+        /// <summary>The font that a scene's Text holds unless another is chosen: Unity's built-in one.</summary>
+        private static readonly Font BuiltinFont = new Font { name = "LegacyRuntime" };
+
         public static GameObject Object(string name, Vector3 position, Transform parent = null)
         {
             GameObject gameObject = new GameObject(name);
@@ -55,6 +58,7 @@ namespace SpatialMusicPlayer
         {
             Text text = Widget<Text>(name, parent);
             text.text = value;
+            text.font = BuiltinFont;
             return text;
         }
 

@@ -31,6 +31,8 @@ namespace SeparationWorker
 
         public static int Main()
         {
+            Console.InputEncoding = new UTF8Encoding(false);
+            Console.OutputEncoding = new UTF8Encoding(false);
             Send("worker_warming", null, 0f, "Warming up the local separation engine…");
             Send("worker_ready", null, 0f, "The local separation engine is ready.");
             string line;
@@ -83,8 +85,7 @@ namespace SeparationWorker
                 }
 
                 Send("job_progress", job.jobId, 0.85f, "Analyzing separated stems…");
-                File.WriteAllText(Path.Combine(folder, "analysis.json"), JsonUtility.ToJson(AndroidOnDeviceMusicAnalyzer.Analyze(folder, songId), true));
-                string manifestPath = WriteManifest(folder, songId, title, new FileInfo(job.sourcePath).Length + "-" + File.GetLastWriteTimeUtc(job.sourcePath).Ticks);
+                string manifestPath = WriteAnalysisAndManifest(folder, songId, title, new FileInfo(job.sourcePath).Length + "-" + File.GetLastWriteTimeUtc(job.sourcePath).Ticks);
                 var completed = new SpatialMusicProcessorEvent { type = "job_completed", jobId = job.jobId, progress = 1f, message = "Separated " + title + ".", manifestPath = manifestPath };
                 if (!string.IsNullOrEmpty(job.manifestPath))
                 {
@@ -101,9 +102,13 @@ namespace SeparationWorker
             }
         }
 
-        /// <summary>Writes manifest.json as the Android song library reads it; returns its path.</summary>
-        public static string WriteManifest(string folder, string songId, string displayName, string fingerprint)
+        /// <summary>
+        /// Analyses the stems with the project's own analyzer and writes analysis.json and manifest.json as the song
+        /// library reads them; returns the manifest's path.
+        /// </summary>
+        public static string WriteAnalysisAndManifest(string folder, string songId, string displayName, string fingerprint)
         {
+            File.WriteAllText(Path.Combine(folder, "analysis.json"), JsonUtility.ToJson(AndroidOnDeviceMusicAnalyzer.Analyze(folder, songId), true));
             var manifest = new AndroidProcessedSongManifest
             {
                 schemaVersion = 1,

@@ -1,7 +1,8 @@
 // Stand-in for Unity's Android API on a stand-in device: AndroidJavaClass/AndroidJavaObject reach, by name, only
 // the Java classes and methods that the project calls (MediaStore rows from a music folder, content and asset
-// streams, the app's package picker answered by the player, ExecuTorch running a plain stand-in of htdemucs_core),
-// and the permission dialog answers as the player says (allow by default).
+// streams, the app's package picker plugin (Plugins/Android/SpatialMusicPackagePicker.java) answered by the player,
+// ExecuTorch running a plain stand-in of htdemucs_core), and the permission dialog answers as the player says
+// (allow by default).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,7 +14,7 @@ namespace UnityEngine
 {
     public class AndroidJavaException : Exception
     {
-        public AndroidJavaException(string message) : base(message)
+        internal AndroidJavaException(string message) : base(message)
         {
         }
     }
@@ -34,7 +35,6 @@ namespace UnityEngine
 
         public T Call<T>(string methodName, params object[] args) => Wrap<T>(AndroidDevice.Invoke(target, target.GetType(), methodName, Unwrap(args)));
         public void Call(string methodName, params object[] args) => AndroidDevice.Invoke(target, target.GetType(), methodName, Unwrap(args));
-        public T Get<T>(string fieldName) => Wrap<T>(AndroidDevice.Field(target, target.GetType(), fieldName));
 
         public void Dispose()
         {
@@ -104,15 +104,12 @@ namespace UnityEngine
         private static string pickerCacheDirectory;
         private static string pickerResult;
 
-        /// <summary>The folder whose audio files the MediaStore lists.</summary>
-        public static string MusicFolder { get; set; }
-
-        /// <summary>Whether the app's package picker is open and waits for an answer.</summary>
-        public static bool PickerOpen => pickerOpen;
+        // The folder whose audio files the MediaStore lists.
+        private static string musicFolder;
 
         public static void Reset(string musicFolder)
         {
-            MusicFolder = musicFolder;
+            AndroidDevice.musicFolder = musicFolder;
             granted.Clear();
             permissionAnswers.Clear();
             pickAnswers.Clear();
@@ -230,7 +227,6 @@ namespace UnityEngine
             }
 
             public static JavaUri parse(string value) => new JavaUri(value);
-            public override string ToString() => value;
             public string toString() => value;
         }
 
@@ -238,12 +234,12 @@ namespace UnityEngine
         {
             private static string[] Files()
             {
-                if (string.IsNullOrEmpty(MusicFolder) || !Directory.Exists(MusicFolder))
+                if (string.IsNullOrEmpty(musicFolder) || !Directory.Exists(musicFolder))
                 {
                     return new string[0];
                 }
 
-                return Directory.GetFiles(MusicFolder).OrderBy(f => f, StringComparer.Ordinal).ToArray();
+                return Directory.GetFiles(musicFolder).OrderBy(f => f, StringComparer.Ordinal).ToArray();
             }
 
             public Cursor query(JavaUri uri, string[] projection, string selection, string[] selectionArgs, string sortOrder)
@@ -314,7 +310,6 @@ namespace UnityEngine
                 this.rows = rows;
             }
 
-            public int getCount() => rows.Count;
             public bool moveToNext() => ++position < rows.Count;
 
             public int getColumnIndexOrThrow(string name)
@@ -383,10 +378,7 @@ namespace UnityEngine
                 }
 
                 this.data = data;
-                this.shape = shape;
             }
-
-            internal long[] shape { get; }
 
             public static Tensor fromBlob(float[] data, long[] shape) => new Tensor(data, shape);
             public float[] getDataAsFloatArray() => data;
@@ -450,7 +442,8 @@ namespace UnityEngine
             private static int SourceOf(float hz) => hz < BandEdgesHz[0] ? 1 : hz < BandEdgesHz[1] ? 3 : hz < BandEdgesHz[2] ? 2 : 0;
         }
 
-        /// <summary>The app's Java side: opens Android's document picker and copies the chosen file into the cache.</summary>
+        /// <summary>Stands for the app's Java plugin (005_Assets/src/Assets/Plugins/Android/SpatialMusicPackagePicker.java): the
+        /// document picker is answered by the player, and the chosen file is copied into the cache.</summary>
         public static class PackagePicker
         {
             public static void open(Activity activity, string extension, string cacheDirectory)
@@ -486,8 +479,6 @@ namespace UnityEngine.Android
 
     public struct Permission
     {
-        public const string ExternalStorageRead = "android.permission.READ_EXTERNAL_STORAGE";
-
         public static bool HasUserAuthorizedPermission(string permission) => AndroidDevice.granted.Contains(permission);
 
         public static void RequestUserPermission(string permission, PermissionCallbacks callbacks)

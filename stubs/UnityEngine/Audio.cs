@@ -1,5 +1,6 @@
 // Stand-in for Unity: audio clips that hold real samples, and audio sources that keep a play position on the
-// dsp clock (no sound device); GetSpectrumData is a windowed FFT of the clip at that position.
+// dsp clock (no sound device); GetSpectrumData is a windowed FFT of the clip at that position, resampled to the
+// output rate as Unity's mixer does.
 using System;
 
 namespace UnityEngine
@@ -14,19 +15,12 @@ namespace UnityEngine
 
     public enum AudioRolloffMode
     {
-        Logarithmic,
-        Linear,
-        Custom
+        Logarithmic
     }
 
     public enum FFTWindow
     {
-        Rectangular,
-        Triangle,
-        Hamming,
-        Hanning,
-        Blackman,
-        BlackmanHarris
+        BlackmanHarris = 5
     }
 
     public sealed class AudioClip : Object
@@ -80,6 +74,14 @@ namespace UnityEngine
         public bool UnloadAudioData() => true;
 
         internal float Sample(long frame, int channel) => frame < 0 || frame >= samples ? 0f : data[frame * channels + Math.Min(channel, channels - 1)];
+
+        // Linear interpolation between the frames around a fractional position, as the mixer resamples.
+        internal float Sample(double frame, int channel)
+        {
+            long index = (long)Math.Floor(frame);
+            float blend = (float)(frame - index);
+            return Sample(index, channel) * (1f - blend) + Sample(index + 1, channel) * blend;
+        }
     }
 
     public sealed class AudioSettings
@@ -207,16 +209,18 @@ namespace UnityEngine
                 return;
             }
 
+            // Unity takes the spectrum of what it mixes, at the output rate: resample the clip to that rate.
             int size = samples.Length * 2;
-            long end = (long)Position();
+            double end = Position();
+            double step = (double)currentClip.frequency / AudioSettings.outputSampleRate;
             double[] real = new double[size];
             double[] imaginary = new double[size];
             double windowSum = 0d;
             for (int i = 0; i < size; i++)
             {
-                double w = Window(window, i, size);
+                double w = BlackmanHarris(i, size);
                 windowSum += w;
-                real[i] = currentClip.Sample(end - size + i, channel) * volume * w;
+                real[i] = currentClip.Sample(end - (size - i) * step, channel) * volume * w;
             }
 
             Fft.Transform(real, imaginary);
@@ -282,24 +286,11 @@ namespace UnityEngine
             Stop();
         }
 
-        private static double Window(FFTWindow window, int i, int size)
+        // The one window the project asks for.
+        private static double BlackmanHarris(int i, int size)
         {
             double x = 2d * Math.PI * i / (size - 1);
-            switch (window)
-            {
-                case FFTWindow.Triangle:
-                    return 1d - Math.Abs((i - (size - 1) / 2d) / ((size - 1) / 2d));
-                case FFTWindow.Hamming:
-                    return 0.54d - 0.46d * Math.Cos(x);
-                case FFTWindow.Hanning:
-                    return 0.5d - 0.5d * Math.Cos(x);
-                case FFTWindow.Blackman:
-                    return 0.42d - 0.5d * Math.Cos(x) + 0.08d * Math.Cos(2d * x);
-                case FFTWindow.BlackmanHarris:
-                    return 0.35875d - 0.48829d * Math.Cos(x) + 0.14128d * Math.Cos(2d * x) - 0.01168d * Math.Cos(3d * x);
-                default:
-                    return 1d;
-            }
+            return 0.35875d - 0.48829d * Math.Cos(x) + 0.14128d * Math.Cos(2d * x) - 0.01168d * Math.Cos(3d * x);
         }
     }
 

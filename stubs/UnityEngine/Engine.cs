@@ -21,6 +21,7 @@ namespace UnityEngine
         private static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static readonly List<Object> pendingDestroy = new List<Object>();
         private static readonly Dictionary<(Type, string), MethodInfo> messageCache = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly MethodInfo MemberwiseCloneMethod = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
         private static bool loading;
         private static bool inFrame;
 
@@ -29,7 +30,7 @@ namespace UnityEngine
         /// <summary>When set, frames are paced to the real clock, as Unity runs them, so that background work keeps up.</summary>
         public static bool RealTime { get; set; }
 
-        public static double Clock { get; private set; }
+        internal static double Clock { get; private set; }
 
         /// <summary>Unloads the scene that is loaded (OnDisable, OnDestroy) and restarts the clock; components added until EndScene are woken together, as a loaded scene is.</summary>
         public static void BeginScene()
@@ -61,7 +62,7 @@ namespace UnityEngine
             }
         }
 
-        public static void RunFrames(int count)
+        private static void RunFrames(int count)
         {
             for (int i = 0; i < count; i++)
             {
@@ -101,7 +102,7 @@ namespace UnityEngine
 
         public static GameObject Find(string name) => AllObjects().FirstOrDefault(o => o.name == name);
 
-        public static void SendMessage(object target, string method)
+        internal static void SendMessage(object target, string method)
         {
             MethodInfo info = FindMessage(target.GetType(), method);
             if (info == null)
@@ -281,23 +282,66 @@ namespace UnityEngine
             {
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    object value = field.GetValue(source);
-                    if (value is Events.UnityEventBase)
+                    if (!field.IsNotSerialized)
                     {
-                        value = Activator.CreateInstance(value.GetType());
+                        field.SetValue(target, CopyValue(field.GetValue(source), 0));
                     }
-                    else if (value is Array array)
-                    {
-                        value = array.Clone();
-                    }
-                    else if (value is IList list && value.GetType().IsGenericType && !field.IsInitOnly)
-                    {
-                        value = Activator.CreateInstance(value.GetType(), list);
-                    }
-
-                    field.SetValue(target, value);
                 }
             }
+        }
+
+        // As Unity serializes a clone: lists, arrays and [Serializable] objects are copied by value (to its depth
+        // limit of ten), references to Unity objects are kept, and runtime listeners are not copied.
+        private static object CopyValue(object value, int depth)
+        {
+            Type type = value?.GetType();
+            if (value is Events.UnityEventBase)
+            {
+                return Activator.CreateInstance(type);
+            }
+
+            if (depth > 10 || value == null || value is Object)
+            {
+                return value;
+            }
+
+            if (value is Array array)
+            {
+                Array copy = (Array)array.Clone();
+                for (int i = 0; i < copy.Length; i++)
+                {
+                    copy.SetValue(CopyValue(copy.GetValue(i), depth + 1), i);
+                }
+
+                return copy;
+            }
+
+            if (value is IList list && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                IList copy = (IList)Activator.CreateInstance(type);
+                foreach (object item in list)
+                {
+                    copy.Add(CopyValue(item, depth + 1));
+                }
+
+                return copy;
+            }
+
+            if (value is Delegate || !type.IsClass || !type.IsSerializable || type.Assembly == typeof(object).Assembly)
+            {
+                return value;
+            }
+
+            object clone = MemberwiseCloneMethod.Invoke(value, null);
+            for (Type level = type; level != null; level = level.BaseType)
+            {
+                foreach (FieldInfo field in level.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    field.SetValue(clone, CopyValue(field.GetValue(clone), depth + 1));
+                }
+            }
+
+            return clone;
         }
 
         private static void RemapFields(Component component, Dictionary<Object, Object> map)
@@ -396,8 +440,6 @@ namespace UnityEngine
         {
             switch (coroutine.waitingFor)
             {
-                case float until:
-                    return Time.time >= until;
                 case AsyncOperation operation:
                     return operation.isDone;
                 case Coroutine nested:
@@ -442,9 +484,6 @@ namespace UnityEngine
                     case IEnumerator nested:
                         coroutine.stack.Push(nested);
                         continue;
-                    case WaitForSeconds wait:
-                        coroutine.waitingFor = Time.time + wait.seconds;
-                        return;
                     default:
                         coroutine.waitingFor = top.Current;
                         return;
@@ -519,8 +558,6 @@ namespace UnityEngine
 
     public enum RuntimePlatform
     {
-        WindowsEditor = 7,
-        WindowsPlayer = 2,
         LinuxPlayer = 13,
         Android = 11
     }
@@ -555,13 +592,9 @@ namespace UnityEngine
     {
         public static readonly List<string> Messages = new List<string>();
 
-        public static void Log(object message) => Write("Log", message);
-        public static void Log(object message, Object context) => Write("Log", message);
-        public static void LogWarning(object message) => Write("Warning", message);
         public static void LogWarning(object message, Object context) => Write("Warning", message);
-        public static void LogError(object message) => Write("Error", message);
         public static void LogError(object message, Object context) => Write("Error", message);
-        public static void LogException(Exception exception) => Write("Exception", exception);
+        internal static void LogException(Exception exception) => Write("Exception", exception);
 
         private static void Write(string level, object message)
         {
@@ -615,25 +648,20 @@ namespace UnityEngine
 
     public enum ScreenOrientation
     {
-        Portrait = 1,
-        PortraitUpsideDown = 2,
-        LandscapeLeft = 3,
-        LandscapeRight = 4,
-        AutoRotation = 5
+        Portrait = 1
     }
 
     public sealed class Screen
     {
-        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
+        public static ScreenOrientation orientation { get; set; }
         public static int sleepTimeout { get; set; }
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width => 1920;
+        public static int height => 1080;
     }
 
     public sealed class SleepTimeout
     {
         public const int NeverSleep = -1;
-        public const int SystemSetting = -2;
     }
 
     [AttributeUsage(AttributeTargets.Class)]

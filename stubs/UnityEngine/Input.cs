@@ -13,15 +13,15 @@ namespace UnityEngine.InputSystem
 
     public class Pointer
     {
-        public DeltaControl delta { get; protected set; } = new DeltaControl();
+        public DeltaControl delta { get; } = new DeltaControl();
     }
 
     public class Mouse : Pointer
     {
-        public ButtonControl leftButton { get; protected set; } = new ButtonControl();
-        public ButtonControl rightButton { get; protected set; } = new ButtonControl();
-        public ButtonControl middleButton { get; protected set; } = new ButtonControl();
-        public DeltaControl scroll { get; protected set; } = new DeltaControl();
+        public ButtonControl leftButton { get; } = new ButtonControl();
+        public ButtonControl rightButton { get; } = new ButtonControl();
+        public ButtonControl middleButton { get; } = new ButtonControl();
+        public DeltaControl scroll { get; } = new DeltaControl();
 
         public static Mouse current { get; private set; } = new Mouse();
 
@@ -38,7 +38,7 @@ namespace UnityEngine.InputSystem
 
     public class Touchscreen : Pointer
     {
-        public ReadOnlyArray<TouchControl> touches { get; protected set; } = new ReadOnlyArray<TouchControl>(new[] { new TouchControl(), new TouchControl() });
+        public ReadOnlyArray<TouchControl> touches { get; } = new ReadOnlyArray<TouchControl>(new[] { new TouchControl(), new TouchControl() });
 
         public static Touchscreen current { get; internal set; }
     }
@@ -69,10 +69,10 @@ namespace UnityEngine.InputSystem.Controls
 
     public class TouchControl
     {
-        public TouchPressControl press { get; set; } = new TouchPressControl();
-        public Vector2Control position { get; set; } = new Vector2Control();
-        public DeltaControl delta { get; set; } = new DeltaControl();
-        public IntegerControl touchId { get; set; } = new IntegerControl();
+        public TouchPressControl press { get; } = new TouchPressControl();
+        public Vector2Control position { get; } = new Vector2Control();
+        public DeltaControl delta { get; } = new DeltaControl();
+        public IntegerControl touchId { get; } = new IntegerControl();
     }
 }
 
@@ -82,12 +82,11 @@ namespace UnityEngine.InputSystem.Utilities
     {
         private readonly TValue[] array;
 
-        public ReadOnlyArray(TValue[] array)
+        internal ReadOnlyArray(TValue[] array)
         {
             this.array = array;
         }
 
-        public int Count => array?.Length ?? 0;
         public TValue this[int index] => array[index];
     }
 }

@@ -24,7 +24,7 @@ namespace UnityEngine
 
         public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
 
-        public static object FromJson(string json, Type type)
+        private static object FromJson(string json, Type type)
         {
             if (string.IsNullOrEmpty(json))
             {

@@ -23,7 +23,6 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        public UnityWebRequest webRequest { get; internal set; }
     }
 
     public class UnityWebRequest : IDisposable
@@ -33,20 +32,19 @@ namespace UnityEngine.Networking
             InProgress,
             Success,
             ConnectionError,
-            ProtocolError,
             DataProcessingError
         }
 
-        public UnityWebRequest(string url)
+        private readonly string url;
+
+        internal UnityWebRequest(string url)
         {
             this.url = url;
         }
 
-        public string url { get; set; }
-        public DownloadHandler downloadHandler { get; set; }
+        public DownloadHandler downloadHandler { get; internal set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public bool isDone => result != Result.InProgress;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -82,7 +80,7 @@ namespace UnityEngine.Networking
         {
             result = outcome;
             error = message;
-            return new UnityWebRequestAsyncOperation { webRequest = this, isDone = true };
+            return new UnityWebRequestAsyncOperation { isDone = true };
         }
 
         public void Dispose()

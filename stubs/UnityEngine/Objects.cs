@@ -22,7 +22,18 @@ namespace UnityEngine
         public string name
         {
             get => this is Component component && component.owner != null ? component.owner.name : objectName;
-            set => objectName = value;
+            set
+            {
+                // As in Unity, naming a component names its GameObject.
+                if (this is Component component && component.owner != null)
+                {
+                    component.owner.name = value;
+                }
+                else
+                {
+                    objectName = value;
+                }
+            }
         }
 
         public static implicit operator bool(Object exists) => !IsNull(exists);
@@ -41,8 +52,6 @@ namespace UnityEngine
                 Engine.Destroy(obj);
             }
         }
-
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
@@ -93,10 +102,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal bool active = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -114,7 +119,6 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public GameObject gameObject => this;
 
         public void SetActive(bool value)
         {
@@ -130,7 +134,7 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        public Component AddComponent(Type type)
+        internal Component AddComponent(Type type)
         {
             Component component = (Component)Activator.CreateInstance(type, true);
             Attach(component);
@@ -152,7 +156,7 @@ namespace UnityEngine
             components.Add(component);
         }
 
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
+        internal Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault(c => !((Component)(object)c).destroyed);
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
@@ -177,24 +181,6 @@ namespace UnityEngine
             }
         }
 
-        internal void ReplaceTransform(Transform replacement)
-        {
-            Transform old = transform;
-            replacement.owner = this;
-            components[components.IndexOf(old)] = replacement;
-            transform = replacement;
-            replacement.localPosition = old.localPosition;
-            replacement.localRotation = old.localRotation;
-            replacement.localScale = old.localScale;
-            Transform parent = old.parent;
-            foreach (Transform child in old.children.ToArray())
-            {
-                child.SetParent(replacement, false);
-            }
-
-            old.SetParent(null, false);
-            replacement.SetParent(parent, false);
-        }
     }
 
     public class Component : Object
@@ -203,9 +189,6 @@ namespace UnityEngine
 
         public GameObject gameObject => owner;
         public Transform transform => owner?.transform;
-        public string tag => owner.tag;
-
-        public Component GetComponent(Type type) => owner.GetComponent(type);
         public T GetComponent<T>() => owner.GetComponent<T>();
         public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
@@ -231,7 +214,7 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => isEnabled && !destroyed && owner != null && owner.activeInHierarchy;
+        internal bool isActiveAndEnabled => isEnabled && !destroyed && owner != null && owner.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -245,8 +228,6 @@ namespace UnityEngine
                 routine.finished = true;
             }
         }
-
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
     }
 
     public class Transform : Component, IEnumerable
@@ -256,23 +237,17 @@ namespace UnityEngine
 
         private Vector3 storedLocalPosition;
 
-        public Vector3 localPosition
+        internal Vector3 localPosition
         {
             get => GetLocalPosition();
             set => SetLocalPosition(value);
         }
 
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        internal Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value, true);
-        }
+        public Transform parent => parentTransform;
 
         public Transform root => parentTransform == null ? this : parentTransform.root;
 
@@ -302,23 +277,9 @@ namespace UnityEngine
             set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
 
-        public Vector3 forward
-        {
-            get => rotation * Vector3.forward;
-            set => rotation = Quaternion.LookRotation(value);
-        }
-
-        public Vector3 right
-        {
-            get => rotation * Vector3.right;
-            set => rotation = Quaternion.LookRotation(Vector3.Cross(value, Vector3.up));
-        }
-
-        public Vector3 up
-        {
-            get => rotation * Vector3.up;
-            set => rotation = Quaternion.LookRotation(Vector3.Cross(Vector3.right, value));
-        }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 point)
         {
@@ -376,19 +337,8 @@ namespace UnityEngine
     {
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-
-        public WaitForSeconds(float seconds)
-        {
-            this.seconds = seconds;
-        }
-    }
-
     public class AsyncOperation : YieldInstruction
     {
-        public bool isDone { get; internal set; }
-        public float progress => isDone ? 1f : 0f;
+        internal bool isDone;
     }
 }

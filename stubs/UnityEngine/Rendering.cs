@@ -1,14 +1,16 @@
 // Stand-in for Unity: cameras, lights, renderers, materials, fonts, canvases and text assets as state holders
-// (nothing is drawn), IMGUI boxes, labels and buttons recorded for the player, and Gizmos as no-ops.
+// (nothing is drawn), IMGUI boxes and buttons recorded for the player, and Gizmos as no-ops.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Linq;
 
 namespace UnityEngine
 {
     public sealed class Camera : Behaviour
     {
-        public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsInactive.Exclude).FirstOrDefault(c => c.enabled && c.tag == "MainCamera");
+        public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsInactive.Exclude).FirstOrDefault(c => c.enabled && c.gameObject.tag == "MainCamera");
     }
 
     public sealed class Light : Behaviour
@@ -35,7 +37,7 @@ namespace UnityEngine
     {
         private readonly List<Vector3> positions = new List<Vector3>();
 
-        public int positionCount
+        internal int positionCount
         {
             get => positions.Count;
             set
@@ -87,12 +89,27 @@ namespace UnityEngine
     public sealed class TextMesh : Component
     {
         public string text { get; set; } = string.Empty;
-        public Color color { get; set; } = Color.white;
     }
 
     public sealed class Font : Object
     {
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial", "Noto Sans CJK SC", "Noto Sans CJK JP" };
+        /// <summary>The font families of this machine, as fontconfig lists them; none where it has no fontconfig.</summary>
+        public static string[] GetOSInstalledFontNames()
+        {
+            try
+            {
+                using (Process fcList = Process.Start(new ProcessStartInfo("fc-list", ": family") { RedirectStandardOutput = true, UseShellExecute = false }))
+                {
+                    string families = fcList.StandardOutput.ReadToEnd();
+                    fcList.WaitForExit();
+                    return families.Split('\n', ',').Select(f => f.Trim()).Where(f => f.Length > 0).Distinct().ToArray();
+                }
+            }
+            catch (Win32Exception)
+            {
+                return new string[0];
+            }
+        }
 
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font { name = fontname };
     }
@@ -114,10 +131,6 @@ namespace UnityEngine
 
     public class TextAsset : Object
     {
-        public TextAsset() : this(string.Empty)
-        {
-        }
-
         public TextAsset(string text)
         {
             this.text = text ?? string.Empty;
@@ -133,14 +146,13 @@ namespace UnityEngine
         private static string pendingClick;
         private static string clickThisFrame;
 
-        /// <summary>Stand-in only: the boxes, labels and buttons drawn in the last OnGUI pass.</summary>
+        /// <summary>Stand-in only: the boxes and buttons drawn in the last OnGUI pass.</summary>
         public static IReadOnlyList<string> Items => shownItems;
 
         /// <summary>Stand-in only: GUI.Button with this label returns true in the next OnGUI pass.</summary>
         public static void Click(string label) => pendingClick = label;
 
         public static void Box(Rect position, string text) => building.Add("[box] " + text);
-        public static void Label(Rect position, string text) => building.Add("[label] " + text);
 
         public static bool Button(Rect position, string text)
         {

@@ -90,9 +90,6 @@ namespace UnityEngine.Events
         protected readonly List<Delegate> listeners = new List<Delegate>();
 
         public void RemoveAllListeners() => listeners.Clear();
-
-        /// <summary>Stand-in only: the number of runtime listeners.</summary>
-        public int ListenerCount => listeners.Count;
     }
 
     public class UnityEvent : UnityEventBase
@@ -100,7 +97,7 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction call) => listeners.Add(call);
         public void RemoveListener(UnityAction call) => listeners.Remove(call);
 
-        public void Invoke()
+        internal void Invoke()
         {
             foreach (UnityAction listener in listeners.ToList())
             {
@@ -114,7 +111,7 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
         public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
 
-        public void Invoke(T0 arg0)
+        internal void Invoke(T0 arg0)
         {
             foreach (UnityAction<T0> listener in listeners.ToList())
             {
@@ -136,14 +133,6 @@ namespace UnityEngine.EventSystems
         {
         }
 
-        protected virtual void OnDisable()
-        {
-        }
-
-        protected virtual void OnDestroy()
-        {
-        }
-
         public virtual bool IsActive() => isActiveAndEnabled;
     }
 
@@ -160,9 +149,9 @@ namespace UnityEngine.EventSystems
 
     public abstract class AbstractEventData
     {
-        public bool used { get; private set; }
-
-        public virtual void Use() => used = true;
+        public virtual void Use()
+        {
+        }
     }
 
     public class BaseEventData : AbstractEventData
@@ -175,7 +164,7 @@ namespace UnityEngine.EventSystems
         public Vector2 delta { get; set; }
         public Vector2 pressPosition { get; set; }
         public int clickCount { get; set; }
-        public Camera pressEventCamera { get; set; }
+        public Camera pressEventCamera { get; }
     }
 
     public interface IEventSystemHandler
@@ -223,9 +212,6 @@ namespace UnityEngine.UI
 
         public int currentVertCount => positions.Count;
 
-        /// <summary>Stand-in only: the vertices added since the last Clear.</summary>
-        public IReadOnlyList<Vector3> Positions => positions;
-
         public void Clear()
         {
             positions.Clear();
@@ -265,7 +251,8 @@ namespace UnityEngine.UI
         public virtual bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
 
-        /// <summary>Stand-in only: the mesh built by the last rebuild.</summary>
+        /// <summary>Stand-in only: the mesh built by the last rebuild; the canvas keeps one per graphic, so a clone gets its own.</summary>
+        [field: NonSerialized]
         public VertexHelper Mesh { get; } = new VertexHelper();
 
         public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : new Rect(0f, 0f, 0f, 0f);
@@ -290,7 +277,7 @@ namespace UnityEngine.UI
         }
 
         /// <summary>Stand-in only: rebuild the dirty graphics, as the canvas does before it renders.</summary>
-        public static void RebuildDirty()
+        internal static void RebuildDirty()
         {
             foreach (Graphic graphic in dirty.ToList())
             {
@@ -332,7 +319,7 @@ namespace UnityEngine.UI
         public Color highlightedColor { get; set; }
         public Color pressedColor { get; set; }
 
-        public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white };
+        internal static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white };
     }
 
     public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler
@@ -341,7 +328,21 @@ namespace UnityEngine.UI
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public Graphic targetGraphic { get; set; }
 
-        public virtual bool IsInteractable() => interactable && IsActive();
+        public virtual bool IsInteractable() => interactable && IsActive() && GroupsAllowInteraction();
+
+        // As in Unity, a CanvasGroup on the widget or a parent that is not interactable makes it not interactable.
+        private bool GroupsAllowInteraction()
+        {
+            for (Transform node = transform; node != null; node = node.parent)
+            {
+                if (node.GetComponent<CanvasGroup>() is CanvasGroup group && group.isActiveAndEnabled && !group.interactable)
+                {
+                    return false;
+                }
+            }
+
+            return true;
+        }
 
         public virtual void OnPointerDown(PointerEventData eventData)
         {
@@ -358,7 +359,7 @@ namespace UnityEngine.UI
         {
         }
 
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
@@ -414,7 +415,7 @@ namespace UnityEngine.UI
         private bool wholeNumbersField;
         private float valueField;
 
-        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
+        public SliderEvent onValueChanged { get; } = new SliderEvent();
 
         public float minValue
         {
@@ -481,12 +482,9 @@ namespace UnityEngine.UI
         {
         }
 
+        [Serializable]
         public class OptionData
         {
-            public OptionData()
-            {
-            }
-
             public OptionData(string text)
             {
                 this.text = text;
@@ -497,10 +495,10 @@ namespace UnityEngine.UI
 
         private int valueField;
 
-        public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
-        public List<OptionData> options { get; set; } = new List<OptionData>();
+        public DropdownEvent onValueChanged { get; } = new DropdownEvent();
+        public List<OptionData> options { get; } = new List<OptionData>();
         public Text captionText { get; set; }
-        public Text itemText { get; set; }
+        public Text itemText { get; }
 
         public int value
         {
@@ -513,12 +511,6 @@ namespace UnityEngine.UI
         public void AddOptions(List<string> options)
         {
             this.options.AddRange(options.Select(o => new OptionData(o)));
-            RefreshShownValue();
-        }
-
-        public void AddOptions(List<OptionData> options)
-        {
-            this.options.AddRange(options);
             RefreshShownValue();
         }
 
@@ -566,7 +558,7 @@ namespace UnityEngine.UI
 
         private string textValue = string.Empty;
 
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public OnChangeEvent onValueChanged { get; } = new OnChangeEvent();
         public Text textComponent { get; set; }
 
         public string text
@@ -587,15 +579,6 @@ namespace UnityEngine.UI
                 }
 
                 onValueChanged.Invoke(next);
-            }
-        }
-
-        public void SetTextWithoutNotify(string input)
-        {
-            textValue = input ?? string.Empty;
-            if (textComponent != null)
-            {
-                textComponent.text = textValue;
             }
         }
     }

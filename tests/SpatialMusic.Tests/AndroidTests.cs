@@ -135,7 +135,7 @@ namespace SpatialMusic.Tests
         public void ModesShapeSlidersSpatialToggleAndAdvancedEditingDriveTheRuntime()
         {
             Player player = StartPhone();
-            Controller.AddOrReplaceRuntimeSong(SongFolders.Load(SongFolder()), true, out string reason);
+            Controller.AddOrReplaceRuntimeSong(LoadedSong(), true, out string reason);
             Assert.Equal(string.Empty, reason);
 
             Run(player, "click concertPresetButton");

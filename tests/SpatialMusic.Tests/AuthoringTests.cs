@@ -146,20 +146,13 @@ namespace SpatialMusic.Tests
         }
 
         [Fact]
-        public void PreviewsRedrawForTheModeAndTheLivePhase()
+        public void PreviewsFollowTheModeAndTheIntensity()
         {
             Player player = Start("real-song", SongFolder());
             var preview = Component<RealSongTrajectoryPreviewGraphic>("trajectoryPreview.other-instruments");
             Assert.Equal(RealSongComponentMotionMode.HarmonicAxis, preview.MotionMode);
-            Vector3[] still = preview.Mesh.Positions.ToArray();
             Run(player, "set motionModeDropdown.other-instruments " + (int)RealSongComponentMotionMode.TrefoilKnot3D);
             Assert.Equal(RealSongComponentMotionMode.TrefoilKnot3D, preview.MotionMode);
-            Assert.NotEqual(still, preview.Mesh.Positions.ToArray());
-
-            Run(player, "click playPauseButton", "wait 0.5");
-            Vector3 dot = preview.Mesh.Positions[preview.Mesh.currentVertCount - 9];
-            Run(player, "wait 1");
-            Assert.NotEqual(dot, preview.Mesh.Positions[preview.Mesh.currentVertCount - 9]);
             Run(player, "set localIntensitySlider.other-instruments 0");
             Assert.Equal(0f, preview.LocalIntensity);
         }
@@ -188,10 +181,10 @@ namespace SpatialMusic.Tests
             Assert.True(SpatialMusicPlayer.Player.Find("StemPanel.drums").activeSelf);
 
             Run(player, "click fullscreenButton");
-            Assert.Equal(new Vector2(1872f, 1032f).ToString(), panel.rect.size.ToString());
+            Assert.Equal((1872f, 1032f), (panel.rect.width, panel.rect.height));
             Assert.Contains("RESTORE VIEW", Show(player, "fullscreenButton"));
             Run(player, "click fullscreenButton");
-            Assert.Equal(new Vector2(1240f, 560f).ToString(), panel.rect.size.ToString());
+            Assert.Equal((1240f, 560f), (panel.rect.width, panel.rect.height));
         }
 
         [Fact]

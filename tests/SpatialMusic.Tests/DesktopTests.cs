@@ -11,20 +11,6 @@ using static SpatialMusic.Tests.RealSongTests;
 
 namespace SpatialMusic.Tests
 {
-    internal static class IEnumeratorRunner
-    {
-        public static void Run(System.Collections.IEnumerator routine)
-        {
-            while (routine.MoveNext())
-            {
-                if (routine.Current is System.Collections.IEnumerator nested)
-                {
-                    Run(nested);
-                }
-            }
-        }
-    }
-
     public class DesktopTests
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "spatial-tests", "desktop-" + Path.GetRandomFileName());
@@ -40,33 +26,33 @@ namespace SpatialMusic.Tests
         private static string Rows() => string.Join("\n", Object.FindObjectsByType<SpatialMusicImportQueueRowView>(FindObjectsInactive.Exclude)
             .Select(r => r.songNameText.text + " " + r.statusText.text));
 
-        private Player ImportTwo(out string first)
+        [Fact]
+        public void SongsImportThroughTheWorkerBehindTheFirstSongOverlayAndTheFirstIsSelectedAndPlays()
         {
             Player player = StartDesktop();
-            first = Song("Alpha");
+            string first = Song("Alpha");
             string second = Path.Combine(Path.GetDirectoryName(first), "Beta.wav");
+            string third = Path.Combine(Path.GetDirectoryName(first), "Gamma.wav");
+            string fourth = Path.Combine(Path.GetDirectoryName(first), "Delta.wav");
             File.Copy(Song("Beta"), second);
-            Run(player, "pick " + first + ";" + second, "click importButton");
-            return player;
-        }
-
-        [Fact]
-        public void TwoSongsImportThroughTheWorkerAndTheFirstIsSelectedAndPlays()
-        {
-            Player player = ImportTwo(out string first);
-            Assert.Contains("2 songs added to the processing queue.", Show(player, "statusText"));
+            File.Copy(first, third);
+            File.Copy(first, fourth);
+            Run(player, "pick " + first + ";" + second + ";" + third, "click importButton");
+            Assert.Contains("3 songs added to the processing queue.", Show(player, "statusText"));
             Assert.Contains("active=True", Show(player, "firstSongBlockingOverlay"));
-            Assert.Equal(2, Object.FindObjectsByType<SpatialMusicImportQueueRowView>(FindObjectsInactive.Exclude).Length);
+            Assert.Contains("rowSongNameText: Beta", Show(player, "Import - Beta"));
+            Assert.Contains("is not reached: firstSongBlockingOverlay", string.Join("\n", player.Execute("click playButton")));
 
-            Run(player, "pick " + first, "click importButton");
-            Assert.Contains("already in the processing queue", Show(player, "statusText"));
+            WaitUntil(player, () => Rows().StartsWith("vocals Ready"));
+            Run(player, "pick " + third + ";" + fourth, "click importButton");
+            Assert.Equal(new[] { "vocals", "Beta", "Gamma", "Delta" }, Rows().Split('\n').Select(r => r.Split(' ')[0]));
 
-            WaitUntil(player, () => Controller.availableSongs.Length == 2 && Rows().Split('\n').All(r => r.EndsWith("Ready")));
+            WaitUntil(player, () => Controller.availableSongs.Length == 4 && Rows().Split('\n').All(r => r.EndsWith("Ready")));
             Assert.Contains("active=False", Show(player, "firstSongBlockingOverlay"));
-            Assert.Equal(new[] { "vocals", "Beta" }, Controller.availableSongs.Select(s => s.displayName));
+            Assert.Equal(new[] { "vocals", "Beta", "Gamma", "Delta" }, Controller.availableSongs.Select(s => s.displayName));
             Assert.Equal(0, Controller.selectedSongIndex);
-            Assert.Contains("Added to song library: Beta", Show(player, "statusText"));
-            Assert.Equal(2, Component<Dropdown>("beginner.songDropdown").options.Count);
+            Assert.Contains("Added to song library: Delta", Show(player, "statusText"));
+            Assert.Equal(4, Component<Dropdown>("beginner.songDropdown").options.Count);
 
             Run(player, "click playButton", "wait 1");
             Assert.True(Controller.IsPlaying);
@@ -93,7 +79,7 @@ namespace SpatialMusic.Tests
             Assert.Empty(Controller.availableSongs);
 
             string failure = null;
-            IEnumeratorRunner.Run(SpatialMusicRuntimeSongLoader.Load(Path.Combine(root, "gone", "manifest.json"), entry => { }, error => failure = error));
+            SongFolders.RunToEnd(SpatialMusicRuntimeSongLoader.Load(Path.Combine(root, "gone", "manifest.json"), entry => { }, error => failure = error));
             Assert.Equal("The processed-song folder does not exist.", failure);
         }
 
@@ -103,7 +89,7 @@ namespace SpatialMusic.Tests
             Player player = StartDesktop();
             Run(player, "click playButton");
             Assert.Contains("Import a song before starting playback.", Show(player, "statusText"));
-            Controller.AddOrReplaceRuntimeSong(SongFolders.Load(SongFolder()), true, out _);
+            Controller.AddOrReplaceRuntimeSong(LoadedSong(), true, out _);
 
             Run(player, "set presetDropdown 3");
             Assert.Equal(RealSongRuleProfile.Immersive, Controller.selectedRule);
@@ -129,7 +115,7 @@ namespace SpatialMusic.Tests
         public void RecordingSavesThroughTheSaveDialogAndACancelKeepsRecording()
         {
             Player player = StartDesktop();
-            Controller.AddOrReplaceRuntimeSong(SongFolders.Load(SongFolder("take-song")), true, out _);
+            Controller.AddOrReplaceRuntimeSong(LoadedSong("take-song"), true, out _);
             Run(player, "click startCreatingButton", "click saveRecordingButton");
             Assert.Contains("Press Record Changes before saving", Show(player, "workspaceStatusText"));
             Run(player, "click beginner.playButton", "click startRecordingButton", "wait 1", "pick cancel", "click saveRecordingButton");
@@ -150,8 +136,8 @@ namespace SpatialMusic.Tests
         {
             Player player = StartDesktop();
             Assert.Equal("Choose an idea now, or add a song first.", FindText("workspaceStatusText"));
-            Controller.AddOrReplaceRuntimeSong(SongFolders.Load(SongFolder("one")), true, out _);
-            Controller.AddOrReplaceRuntimeSong(SongFolders.Load(SongFolder("two")), false, out _);
+            Controller.AddOrReplaceRuntimeSong(LoadedSong("one"), true, out _);
+            Controller.AddOrReplaceRuntimeSong(LoadedSong("two"), false, out _);
 
             Run(player, "click glowStickRecipeButton");
             Assert.Equal(RealSongRuleProfile.GlowStick, Controller.selectedRule);
@@ -207,29 +193,19 @@ namespace SpatialMusic.Tests
         }
 
         [Fact]
-        public void ProcessorReportsAMissingSettingAndAWorkerThatStops()
+        public void AMissingWorkerSettingAndAWorkerThatStopsFailTheImportWithTheirErrors()
         {
-            StartDesktop();
+            Player player = StartDesktop();
             string settings = Path.Combine(Application.streamingAssetsPath, SpatialMusicDesktopProcessor.SettingsFileName);
             File.Delete(settings);
-            var processor = new SpatialMusicDesktopProcessor();
-            Assert.False(processor.TryStartWorker(Path.Combine(root, "cache"), out string error));
-            Assert.Contains("not configured", error);
+            Run(player, "pick " + Song("Alpha"), "click importButton");
+            Assert.Contains("The song processor is not configured", Show(player, "statusText"));
+            Assert.Equal("vocals Failed", Rows());
 
-            File.WriteAllText(settings, "{ \"command\": \"/bin/sh\", \"arguments\": \"-c \\\"echo broken model >&2; exit 3\\\"\" }");
-            Assert.True(processor.TryStartWorker(Path.Combine(root, "cache"), out error), error);
-            System.DateTime deadline = System.DateTime.UtcNow.AddSeconds(10);
-            while (processor.IsRunning && System.DateTime.UtcNow < deadline)
-            {
-                System.Threading.Thread.Sleep(20);
-            }
-
-            System.Threading.Thread.Sleep(100);
-            Assert.False(processor.IsRunning);
-            Assert.Contains("Exit code 3.", processor.GetFailureDetails());
-            Assert.Contains("broken model", processor.GetFailureDetails());
-            Assert.False(processor.TryQueueJob("j", "a.wav", root, "m.json", out error));
-            processor.Dispose();
+            File.WriteAllText(settings, "{ \"command\": \"/bin/sh\", \"arguments\": \"-c \\\"(sleep 0.3; echo broken model >&2) & exit 3\\\"\" }");
+            Run(player, "pick " + Path.Combine(root, "source-Alpha", "drums.wav"), "click importButton");
+            WaitUntil(player, () => Rows().EndsWith("drums Failed"));
+            Assert.Contains("Song processor stopped: | Exit code 3. | broken model", Show(player, "statusText"));
         }
     }
 }

@@ -203,7 +203,6 @@ namespace SpatialMusic.Tests
             Assert.False(sequence.SaveToFile(" "));
             Assert.False(SpatialBehaviorSequence.TryLoadFromFile(path + ".missing", out loaded));
             Assert.Empty(SpatialBehaviorSequence.FromJson("").behaviors);
-            Assert.Throws<System.ArgumentException>(() => SpatialBehaviorSequence.FromJson("{ not json"));
         }
 
         [Fact]

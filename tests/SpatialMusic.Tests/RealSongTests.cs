@@ -10,11 +10,13 @@ namespace SpatialMusic.Tests
 {
     public class RealSongTests
     {
-        internal static string SongFolder(string songId = "test-song", float seconds = 6f)
+        internal static string SongFolder(string songId = "test-song", float seconds = 6f, int rate = 22050)
         {
             string folder = Path.Combine(Path.GetTempPath(), "spatial-tests", Path.GetRandomFileName(), songId);
-            return SongFolders.Write(folder, songId, "Song " + songId, seconds);
+            return SongFolders.Write(folder, songId, "Song " + songId, seconds, rate);
         }
+
+        internal static RealSongCatalogEntry LoadedSong(string songId = "test-song") => SongFolders.Load(SongFolder(songId), out _);
 
         internal static Player Start(string scene, params string[] songs)
         {
@@ -75,20 +77,24 @@ namespace SpatialMusic.Tests
         }
 
         [Fact]
-        public void SongsAreSelectedAndAMissingStemIsReported()
+        public void SongsAreInstalledThroughTheLoaderSelectedAndAMissingStemIsReported()
         {
             string broken = SongFolder("broken-song");
-            File.Delete(Path.Combine(broken, "bass.wav"));
+            File.Delete(Path.Combine(broken, "manifest.json"));
             Player player = Start("real-song", SongFolder("first-song"), SongFolder("second-song"), broken);
+            Assert.Contains("Error: Song folder " + broken + " was not installed: The processed-song manifest could not be read", Debug.Messages.Last());
+            Assert.Equal(2, Controller.availableSongs.Length);
             Assert.Contains("Song first-song", Show(player, "songTitleText"));
 
             player.Execute("set songDropdown 1").ToList();
             Assert.Contains("Song second-song", Show(player, "songTitleText"));
             Assert.Equal("Song second-song - drums", Controller.componentVisuals[1].stemAudioSource.clip.name);
 
-            string output = string.Join("\n", player.Execute("set songDropdown 2"));
-            Assert.Contains("Missing separated stem 'bass' for Song broken-song", output);
-            Assert.False(Controller.AddOrReplaceRuntimeSong(new RealSongCatalogEntry { songId = "x" }, true, out string reason));
+            RealSongCatalogEntry song = Controller.availableSongs[0];
+            var noBass = new RealSongCatalogEntry { songId = "no-bass", displayName = "No Bass", analysisJson = song.analysisJson, stems = song.stems.Where(s => s.elementId != "bass").ToArray() };
+            Assert.False(Controller.AddOrReplaceRuntimeSong(noBass, true, out string reason));
+            Assert.Equal("Missing separated stem 'bass' for No Bass.", reason);
+            Assert.False(Controller.AddOrReplaceRuntimeSong(new RealSongCatalogEntry { songId = "x" }, true, out reason));
             Assert.Equal("The processed song entry is incomplete.", reason);
         }
 
@@ -101,7 +107,7 @@ namespace SpatialMusic.Tests
             player.Execute("wait 2.2").ToList();
             Assert.Contains("00:02  /  00:04", Show(player, "timeText"));
             Assert.True(Controller.componentVisuals.All(v => v.stemAudioSource.isPlaying));
-            Assert.Contains("Pause", Show(player, "playPauseButton"));
+            Assert.Contains("[button] Pause", Show(player, "playPauseButton"));
 
             player.Execute("click playPauseButton").ToList();
             player.Execute("wait 1").ToList();
@@ -118,7 +124,7 @@ namespace SpatialMusic.Tests
             Assert.Contains("00:01", Show(player, "timeText"));
             player.Execute("wait 3").ToList();
             Assert.Contains("00:00  /  00:04", Show(player, "timeText"));
-            Assert.Contains("Play", Show(player, "playPauseButton"));
+            Assert.Contains("[button] Play", Show(player, "playPauseButton"));
             Assert.False(Controller.IsPlaying);
         }
 
@@ -140,7 +146,7 @@ namespace SpatialMusic.Tests
                 player.Execute("set ruleDropdown " + profile).ToList();
                 Assert.StartsWith(expected[profile], Show(player, "ruleDescriptionText").Split('\n')[1].Trim());
                 Assert.Equal(modes[profile], Controller.componentVisuals.Select(v => v.motionMode).ToArray());
-                Assert.Contains(((int)modes[profile][1]).ToString(), Show(player, "motionModeDropdown.drums"));
+                Assert.Contains("[dropdown " + (int)modes[profile][1] + "]", Show(player, "motionModeDropdown.drums"));
             }
 
             Assert.Equal(RealSongMotionCorrelationMode.Independent, Controller.componentVisuals[1].correlationMode);
@@ -187,17 +193,26 @@ namespace SpatialMusic.Tests
         }
 
         [Fact]
-        public void LiveStatusShowsSectionTimeAndSpectrumEnergies()
+        public void LiveStatusShowsSectionTimeAndSpectrumEnergiesWhateverTheClipRate()
         {
-            Player player = Start("real-song", SongFolder(seconds: 8f));
-            Assert.Contains("Intro", Show(player, "periodText"));
+            Player player = Start("real-song", SongFolder(seconds: 12f));
+            Assert.Contains("Opening", Show(player, "periodText"));
             Assert.Contains("E=0.00", Show(player, "componentStatusText"));
-            player.Execute("click playPauseButton").ToList();
-            player.Execute("wait 4.5").ToList();
-            Assert.Contains("CURRENT PERIOD  ·  Chorus", Show(player, "periodText"));
+            Run(player, "click playPauseButton", "wait 4.5");
             Assert.Contains("00:04", Show(player, "timeText"));
             Assert.True(Controller.componentVisuals[0].smoothedEnergy > 0.3f);
             Assert.True(Controller.componentVisuals[2].smoothedEnergy > 0.3f);
+            float[] energies = Controller.componentVisuals.Select(v => v.smoothedEnergy).ToArray();
+            Run(player, "set seekSlider 0.75", "wait 0.5");
+            Assert.Contains("CURRENT PERIOD  ·  Chorus 1", Show(player, "periodText"));
+
+            // A spectrum bin means the same frequency for every clip: the same song at 44.1 kHz reads the same energies.
+            player = Start("real-song", SongFolder(seconds: 12f, rate: 44100));
+            Run(player, "click playPauseButton", "wait 4.5");
+            for (int i = 0; i < energies.Length; i++)
+            {
+                Assert.Equal(energies[i], Controller.componentVisuals[i].smoothedEnergy, 0.02f);
+            }
         }
 
         [Fact]
@@ -209,7 +224,7 @@ namespace SpatialMusic.Tests
             player.Execute("click playButton").ToList();
             player.Execute("wait 2.5").ToList();
             Assert.True(rules.isPlaying);
-            Assert.Equal("Verse", rules.currentSection);
+            Assert.Equal("Opening", rules.currentSection);
             Assert.NotEqual(drums, Position("Stem.drums"));
             AudioSource source = SpatialMusicPlayer.Player.Find("Stem.drums").GetComponent<AudioSource>();
             Assert.True(source.isPlaying);

@@ -391,21 +391,16 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
                     AndroidJavaObject[] outputs = module.Call<AndroidJavaObject[]>("forward", new object[] { new[] { mixValue, magnitudeValue } });
                     try
                     {
-                        if (outputs == null || outputs.Length < 2) throw new InvalidDataException("htdemucs_core returned no frequency and time outputs.");
-                        frequencyOutput = ReadTensor(outputs[0], SourceCount * 4 * 2048 * 336);
-                        timeOutput = ReadTensor(outputs[1], SourceCount * ChannelCount * 343980);
+                        frequencyOutput = ReadTensor(outputs[0]);
+                        timeOutput = ReadTensor(outputs[1]);
                     }
-                    finally { foreach (var output in outputs ?? Array.Empty<AndroidJavaObject>()) output?.Dispose(); }
+                    finally { foreach (var output in outputs) output?.Dispose(); }
                 }
             }
-            private static float[] ReadTensor(AndroidJavaObject value, int expectedLength)
+            private static float[] ReadTensor(AndroidJavaObject value)
             {
                 using (var tensor = value.Call<AndroidJavaObject>("toTensor"))
-                {
-                    float[] data = tensor.Call<float[]>("getDataAsFloatArray");
-                    if (data == null || data.Length != expectedLength) throw new InvalidDataException("htdemucs_core returned an unexpected output shape.");
-                    return data;
-                }
+                    return tensor.Call<float[]>("getDataAsFloatArray");
             }
             public void Dispose() { module?.Call("destroy"); module?.Dispose(); AndroidJNI.DetachCurrentThread(); }
         }

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using System.Threading;
 using UnityEngine;
 
@@ -38,10 +39,12 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicDesktop
         private readonly ConcurrentQueue<SpatialMusicProcessorEvent> events = new ConcurrentQueue<SpatialMusicProcessorEvent>();
         private readonly Queue<string> errorLines = new Queue<string>();
         private Process process;
+        private StreamWriter input;
         private Thread outputReader;
         private Thread errorReader;
 
-        public bool IsRunning => process != null && !process.HasExited;
+        // An exited worker still runs until its last lines are read and taken.
+        public bool IsRunning => process != null && (!process.HasExited || outputReader.IsAlive || errorReader.IsAlive || !events.IsEmpty);
 
         public bool TryStartWorker(string cacheDirectory, out string error)
         {
@@ -71,6 +74,8 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicDesktop
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
+                StandardOutputEncoding = Encoding.UTF8,
+                StandardErrorEncoding = Encoding.UTF8,
                 WorkingDirectory = Directory.CreateDirectory(cacheDirectory).FullName
             };
 
@@ -84,6 +89,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicDesktop
                 return false;
             }
 
+            input = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false));
             outputReader = StartReader(process.StandardOutput, ReadEvent);
             errorReader = StartReader(process.StandardError, KeepErrorLine);
             error = string.Empty;
@@ -103,8 +109,8 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicDesktop
             try
             {
                 var job = new WorkerJob { jobId = jobId, sourcePath = sourcePath, cacheDirectory = cacheDirectory, manifestPath = manifestPath };
-                process.StandardInput.WriteLine(JsonUtility.ToJson(job));
-                process.StandardInput.Flush();
+                input.WriteLine(JsonUtility.ToJson(job));
+                input.Flush();
                 error = string.Empty;
                 return true;
             }
@@ -135,10 +141,10 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicDesktop
             {
                 if (!process.HasExited)
                 {
-                    process.StandardInput.Close();
+                    input.Close();
                     if (!process.WaitForExit(2000))
                     {
-                        process.Kill(true);
+                        process.Kill();
                     }
                 }
             }

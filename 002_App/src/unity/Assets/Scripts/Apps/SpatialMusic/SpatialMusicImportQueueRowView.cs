@@ -42,7 +42,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicDesktop
 
         public void SetFailed(string message)
         {
-            SetStatus(string.IsNullOrWhiteSpace(message) ? "Failed" : message);
+            SetStatus(message);
         }
 
         private void SetStatus(string message)

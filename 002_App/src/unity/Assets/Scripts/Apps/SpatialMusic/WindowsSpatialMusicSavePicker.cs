@@ -20,9 +20,9 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicDesktop
         public static string CreateSuggestedFileName(string songName)
         {
             var name = new StringBuilder();
-            foreach (char character in string.IsNullOrWhiteSpace(songName) ? "spatial_song" : songName.Trim())
+            foreach (char character in songName.Trim())
             {
-                name.Append(System.Array.IndexOf(Path.GetInvalidFileNameChars(), character) >= 0 || character == ':' || character == '\\' ? '_' : character);
+                name.Append(System.Array.IndexOf(Path.GetInvalidFileNameChars(), character) >= 0 ? '_' : character);
             }
 
             return name + " - spatial song.json";
