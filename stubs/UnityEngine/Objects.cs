@@ -180,7 +180,6 @@ namespace UnityEngine
                 Collect(child.gameObject, includeInactive, found);
             }
         }
-
     }
 
     public class Component : Object
