@@ -126,11 +126,12 @@ namespace SpatialMusicPlayer
         private static CanvasGroup RaycastBlocker(GameObject target)
         {
             Transform[] drawOrder = target.transform.root.GetComponentsInChildren<Transform>();
+            int targetOrder = Array.IndexOf(drawOrder, target.transform);
             Vector2 point = Center(target);
             foreach (CanvasGroup group in target.transform.root.GetComponentsInChildren<CanvasGroup>().Where(g => g.enabled))
             {
                 bool own = target.transform.IsChildOf(group.transform);
-                bool above = !own && !group.transform.IsChildOf(target.transform) && Array.IndexOf(drawOrder, group.transform) > Array.IndexOf(drawOrder, target.transform);
+                bool above = !own && !group.transform.IsChildOf(target.transform) && Array.IndexOf(drawOrder, group.transform) > targetOrder;
                 Vector2 min = Point(group.gameObject, 0f, 0f);
                 Vector2 max = Point(group.gameObject, 1f, 1f);
                 bool covers = point.x >= min.x && point.x <= max.x && point.y >= min.y && point.y <= max.y;

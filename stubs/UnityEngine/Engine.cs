@@ -277,14 +277,19 @@ namespace UnityEngine
                 targetTransform.localScale = sourceTransform.localScale;
             }
 
-            Type stop = source is Transform ? typeof(Transform) : typeof(Component);
+            CopySerializedFields(source, target, source is Transform ? typeof(Transform) : typeof(Component), 0);
+        }
+
+        // The fields declared below the stop type (all of them when it is null), except the [NonSerialized] ones.
+        private static void CopySerializedFields(object source, object target, Type stop, int depth)
+        {
             for (Type type = source.GetType(); type != null && type != stop; type = type.BaseType)
             {
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (!field.IsNotSerialized)
                     {
-                        field.SetValue(target, CopyValue(field.GetValue(source), 0));
+                        field.SetValue(target, CopyValue(field.GetValue(source), depth));
                     }
                 }
             }
@@ -333,14 +338,7 @@ namespace UnityEngine
             }
 
             object clone = MemberwiseCloneMethod.Invoke(value, null);
-            for (Type level = type; level != null; level = level.BaseType)
-            {
-                foreach (FieldInfo field in level.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    field.SetValue(clone, CopyValue(field.GetValue(clone), depth + 1));
-                }
-            }
-
+            CopySerializedFields(value, clone, null, depth + 1);
             return clone;
         }
 

@@ -115,7 +115,7 @@ namespace UnityEngine
             }
         }
 
-        public Transform transform { get; private set; }
+        public Transform transform { get; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
