@@ -133,7 +133,7 @@ namespace SpatialBehaviorEngine.SpatialMusic.Authoring
 
             if (nameInput != null)
             {
-                nameInput.text = controller.customTrajectoryLibrary[index].name + " Copy";
+                nameInput.text = (controller.customTrajectoryLibrary[index]?.name ?? $"Custom Path {index + 1}") + " Copy";
             }
         }
 

@@ -26,7 +26,13 @@ namespace SpatialMusicPlayer
             SceneOptions options = new SceneOptions();
             for (int i = 1; i < args.Length; i++)
             {
-                string value = i + 1 < args.Length ? args[i + 1] : string.Empty;
+                string value = i + 1 < args.Length ? args[i + 1] : null;
+                if (value == null && args[i].StartsWith("--", StringComparison.Ordinal))
+                {
+                    Console.Error.WriteLine(args[i] + " needs a value");
+                    return 2;
+                }
+
                 switch (args[i])
                 {
                     case "--data":

@@ -112,7 +112,7 @@ namespace SpatialMusicPlayer
                 stemAudioSource = body.AddComponent<AudioSource>(),
                 visualTransform = body.transform,
                 visualRenderer = body.AddComponent<MeshRenderer>(),
-                trailRenderer = body.AddComponent<TrailRenderer>(),
+                trailRenderer = Add<TrailRenderer>("Trail." + id, body.transform.position, body.transform),
                 glowStickRenderer = Add<LineRenderer>("GlowStick." + id, Vector3.zero, body.transform),
                 centerMarkerTransform = Object("CenterMarker." + id, Vector3.zero, stage).transform,
                 centerLinkRenderer = Add<LineRenderer>("CenterLink." + id, Vector3.zero, stage),

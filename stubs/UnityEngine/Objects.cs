@@ -136,6 +136,13 @@ namespace UnityEngine
 
         internal Component AddComponent(Type type)
         {
+            // As in Unity, an object holds one renderer.
+            if (typeof(Renderer).IsAssignableFrom(type) && GetComponent(typeof(Renderer)) != null)
+            {
+                Debug.LogError("Can't add " + type.Name + " to " + name + ": it already has a renderer.", this);
+                return null;
+            }
+
             Component component = (Component)Activator.CreateInstance(type, true);
             Attach(component);
             foreach (RequireComponent required in type.GetCustomAttributes<RequireComponent>(true))

@@ -26,6 +26,7 @@ namespace SpatialMusic.Tests
             Engine.EndScene();
 
             var behavior = new SpatialBehavior { objectId = "stem", trajectoryType = TrajectoryType.Orbit, trajectory = new TrajectorySpec { type = TrajectoryType.Orbit, center = new Vector3(0f, 1f, 0f), radius = 2f, speed = 0.25f } };
+            float start = Time.time;
             applier.ApplyBehavior(behavior, 1f);
             EngineCoreTests.Near(new Vector3(0f, 1f, 2f), gameObject.transform.position);
             Assert.Equal(1f, source.spatialBlend);
@@ -34,8 +35,9 @@ namespace SpatialMusic.Tests
             applier.ApplyBehavior(new SpatialBehavior { objectId = "other", position = new Vector3(9f, 9f, 9f), trajectory = null }, 1f);
             EngineCoreTests.Near(new Vector3(0f, 1f, 2f), gameObject.transform.position);
 
+            // Frames go on along the driver's timeline, not the engine clock.
             Engine.RunSeconds(1f);
-            Assert.NotEqual(new Vector3(0f, 1f, 2f), gameObject.transform.position);
+            EngineCoreTests.Near(new DefaultTrajectorySampler().Sample(behavior.trajectory, 1f + Time.time - start), gameObject.transform.position);
         }
 
         [Fact]

@@ -187,9 +187,13 @@ namespace SpatialMusic.Tests
 
             player = StartDesktop();
             Assert.Equal(SpatialMusicDesktopLanguage.German, SpatialMusicDesktopLocalization.Current.CurrentLanguage);
-            Run(player, "click languageMenuButton", "click japaneseButton");
+            Dropdown presets = Component<Dropdown>("presetDropdown");
+            presets.options.Add(new Dropdown.OptionData("Extra"));
+            Run(player, "wait 0.5", "click languageMenuButton", "click japaneseButton");
             Assert.Equal("ボーカルを近づける", FindText("bringSingerCloserButton Label"));
             Assert.NotNull(Component<Text>("bringSingerCloserButton Label").font);
+            Run(player, "click languageMenuButton", "click englishButton");
+            Assert.Equal("Comfortable", presets.options[0].text);
         }
 
         [Fact]

@@ -202,6 +202,8 @@ namespace SpatialMusic.Tests
 
             Assert.False(sequence.SaveToFile(" "));
             Assert.False(SpatialBehaviorSequence.TryLoadFromFile(path + ".missing", out loaded));
+            File.WriteAllText(path, "{\"title\": \"Song\", \"behaviors\": [");
+            Assert.False(SpatialBehaviorSequence.TryLoadFromFile(path, out loaded));
             Assert.Empty(SpatialBehaviorSequence.FromJson("").behaviors);
         }
 

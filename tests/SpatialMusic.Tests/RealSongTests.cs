@@ -108,6 +108,7 @@ namespace SpatialMusic.Tests
             Assert.Contains("00:02  /  00:04", Show(player, "timeText"));
             Assert.True(Controller.componentVisuals.All(v => v.stemAudioSource.isPlaying));
             Assert.Contains("[button] Pause", Show(player, "playPauseButton"));
+            Assert.All(Controller.componentVisuals, v => Assert.Equal(0.85f, v.trailRenderer.startColor.a, 3));
 
             player.Execute("click playPauseButton").ToList();
             player.Execute("wait 1").ToList();
@@ -241,6 +242,9 @@ namespace SpatialMusic.Tests
             player.Execute("click seekButton").ToList();
             player.Execute("wait 0.5").ToList();
             Assert.InRange(rules.currentTime, 2.35f, 2.5f);
+            Assert.Equal(rules.currentTime, source.time, 1);
+            Run(player, "click pauseButton", "click seekButton", "click resumeButton", "wait 0.5");
+            Assert.True(source.isPlaying);
             Assert.Equal(rules.currentTime, source.time, 1);
             player.Execute("click stopButton").ToList();
             Assert.False(rules.isPlaying);

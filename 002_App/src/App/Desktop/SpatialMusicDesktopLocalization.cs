@@ -387,12 +387,16 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicDesktop
                 }
                 if (!changed) continue;
 
+                // An option still showing what was applied keeps its English source.
+                List<string> previousEnglish = new List<string>(binding.englishOptions);
+                List<string> previousApplied = new List<string>(binding.lastAppliedOptions);
                 binding.englishOptions.Clear();
                 binding.lastAppliedOptions.Clear();
                 for (int j = 0; j < binding.dropdown.options.Count; j++)
                 {
                     string option = binding.dropdown.options[j].text;
-                    binding.englishOptions.Add(option);
+                    bool unchanged = j < previousEnglish.Count && j < previousApplied.Count && option == previousApplied[j];
+                    binding.englishOptions.Add(unchanged ? previousEnglish[j] : option);
                     binding.lastAppliedOptions.Add(option);
                 }
                 ApplyDropdownLanguage(binding, font);
@@ -404,6 +408,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicDesktop
             if (binding == null || binding.text == null || binding.text.text == binding.lastApplied) return;
             binding.englishSource = binding.text.text;
             string translated = Localize(binding.englishSource);
+            if (binding.uppercase) translated = translated.ToUpperInvariant();
             binding.text.text = translated;
             binding.lastApplied = translated;
             if (font != null) binding.text.font = font;

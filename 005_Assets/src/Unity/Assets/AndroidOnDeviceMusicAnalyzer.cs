@@ -82,7 +82,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
                 var marker = new string(reader.ReadChars(4));
                 while (marker != "data")
                 {
-                    var skip = reader.ReadInt32(); reader.BaseStream.Seek(skip, SeekOrigin.Current);
+                    var skip = reader.ReadInt32(); reader.BaseStream.Seek(skip + (skip & 1), SeekOrigin.Current);
                     marker = new string(reader.ReadChars(4));
                 }
                 var bytes = reader.ReadInt32();

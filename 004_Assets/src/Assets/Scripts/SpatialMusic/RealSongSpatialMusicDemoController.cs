@@ -202,7 +202,12 @@ namespace SpatialBehaviorEngine.SpatialMusic.Authoring
 
             selectedSongIndex = ensuredIndex;
             if (!BindSelectedSong(selectedSongIndex, out reason))
+            {
+                hasStarted = false;
+                isPaused = false;
+                UpdatePlayPauseLabel();
                 return false;
+            }
 
             ConfigureAudio();
             currentSongTime = 0f;
@@ -541,9 +546,9 @@ namespace SpatialBehaviorEngine.SpatialMusic.Authoring
             else
             {
                 visual.motionMode = (RealSongComponentMotionMode)Mathf.Clamp(modeIndex, 0, builtInModeCount - 1);
+                visual.activeCustomTrajectoryIndex = -1;
                 if (visual.motionMode != RealSongComponentMotionMode.Custom)
                 {
-                    visual.activeCustomTrajectoryIndex = -1;
                     if (visual.customSpeedWasAutoSelected &&
                         visual.speedEvolution == RealSongSpeedEvolutionMode.CustomVT)
                     {
@@ -732,6 +737,12 @@ namespace SpatialBehaviorEngine.SpatialMusic.Authoring
                 {
                     visual.activeCustomTrajectoryIndex = -1;
                     visual.motionMode = RealSongComponentMotionMode.Still;
+                    if (visual.speedEvolution == RealSongSpeedEvolutionMode.CustomVT)
+                        visual.speedEvolution = RealSongSpeedEvolutionMode.Constant;
+                    visual.customSpeedWasAutoSelected = false;
+                    if (visual.speedEvolutionDropdown != null)
+                        visual.speedEvolutionDropdown.SetValueWithoutNotify((int)visual.speedEvolution);
+                    RefreshDropdownCaption(visual.speedEvolutionDropdown, (int)visual.speedEvolution);
                 }
                 else if (visual.activeCustomTrajectoryIndex > customIndex)
                 {

@@ -134,6 +134,10 @@ namespace SpatialBehaviorEngine
         static void ResetState(MusicState target)
         {
             target.elementId = string.Empty;
+            target.bpm = 120f;
+            target.beatPhase = 0f;
+            target.barPhase = 0f;
+            target.phrasePosition = 0f;
             target.isActive = false;
             target.sectionName = string.Empty;
             target.sectionEnergy = 0f;

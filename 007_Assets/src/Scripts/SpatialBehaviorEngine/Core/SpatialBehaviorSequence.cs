@@ -117,6 +117,10 @@ namespace SpatialBehaviorEngine
                 sequence = FromJson(File.ReadAllText(path));
                 return true;
             }
+            catch (ArgumentException)
+            {
+                return false;
+            }
             catch (IOException)
             {
                 return false;

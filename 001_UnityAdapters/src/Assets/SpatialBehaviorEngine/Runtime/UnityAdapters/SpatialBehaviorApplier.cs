@@ -44,6 +44,7 @@ namespace SpatialBehaviorEngine
         private SpatialBehavior currentBehavior;
         private Vector3 lastTargetPosition;
         private bool hasTargetPosition;
+        private float behaviorTimeOffset;
 
         private void Awake()
         {
@@ -90,7 +91,7 @@ namespace SpatialBehaviorEngine
                 ApplyAudioSettings();
             }
 
-            ApplyTransformAtTime(behavior, Time.time);
+            ApplyTransformAtTime(behavior, Time.time + behaviorTimeOffset);
         }
 
         public void ApplyBehavior(SpatialBehavior behavior, float time)
@@ -101,6 +102,7 @@ namespace SpatialBehaviorEngine
             }
 
             currentBehavior = behavior;
+            behaviorTimeOffset = time - Time.time;
 
             if (applyAudioSourceSettings)
             {

@@ -194,6 +194,11 @@ namespace SpatialBehaviorEngine.SpatialMusic
                 playbackAnchorDspTime = dspStart - normalized;
                 ScheduleSources(dspStart, normalized);
             }
+            else if (isPlaying)
+            {
+                ScheduleSources(AudioSettings.dspTime, normalized);
+                VisitSources(PauseSource);
+            }
         }
 
 

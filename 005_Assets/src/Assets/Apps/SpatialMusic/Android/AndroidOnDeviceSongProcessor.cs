@@ -130,9 +130,9 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
             var mix = input.Samples; input.Samples = null;
             NormalizeMix(mix, out float mean, out float std);
             string temporary = Path.Combine(outputRoot, ".processing-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(temporary);
             string modelPath = Path.Combine(persistentPath, "SpatialMusicModels", "htdemucs_core.pte");
             EnsureModel(modelPath);
+            Directory.CreateDirectory(temporary);
             int frameCount = mix.Length / 2;
             var writers = new WaveWriter[SourceCount];
             bool committed = false;
@@ -376,8 +376,12 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
             public HtdemucsInferenceSession(string modelPath)
             {
                 AndroidJNI.AttachCurrentThread();
-                using (var moduleClass = new AndroidJavaClass("org.pytorch.executorch.Module"))
-                    module = moduleClass.CallStatic<AndroidJavaObject>("load", modelPath);
+                try
+                {
+                    using (var moduleClass = new AndroidJavaClass("org.pytorch.executorch.Module"))
+                        module = moduleClass.CallStatic<AndroidJavaObject>("load", modelPath);
+                }
+                catch { AndroidJNI.DetachCurrentThread(); throw; }
             }
             public void Run(float[] mix, float[] magnitude, out float[] frequencyOutput, out float[] timeOutput)
             {

@@ -184,9 +184,15 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
                 using (AndroidJavaObject input = resolver.Call<AndroidJavaObject>("openInputStream", uri))
                 using (AndroidJavaObject output = new AndroidJavaObject("java.io.FileOutputStream", path))
                 {
-                    input.Call<long>("transferTo", output);
-                    output.Call("close");
-                    input.Call("close");
+                    try
+                    {
+                        input.Call<long>("transferTo", output);
+                    }
+                    finally
+                    {
+                        output.Call("close");
+                        input.Call("close");
+                    }
                 }
 
                 error = string.Empty;
