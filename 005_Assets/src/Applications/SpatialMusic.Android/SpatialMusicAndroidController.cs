@@ -135,6 +135,8 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
             public ProcessingQueueState state;
         }
         private float nextRefreshTime;
+        private int previousSleepTimeout;
+        private int previousTargetFrameRate;
 
         private void Start()
         {
@@ -177,6 +179,12 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
         {
             onDeviceProcessor.Cancel();
             UnregisterListeners();
+            // A stopped coroutine skips its finally block.
+            if (processingQueueCoroutine != null)
+            {
+                Screen.sleepTimeout = previousSleepTimeout;
+                Application.targetFrameRate = previousTargetFrameRate;
+            }
         }
 
         public void SetPreset(int presetIndex)
@@ -614,8 +622,8 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
 
         private IEnumerator ProcessQueuedSongs()
         {
-            int previousSleepTimeout = Screen.sleepTimeout;
-            int previousTargetFrameRate = Application.targetFrameRate;
+            previousSleepTimeout = Screen.sleepTimeout;
+            previousTargetFrameRate = Application.targetFrameRate;
             // Songs may take several minutes. Keep the screen awake and avoid unnecessary
             // throttling while still feeling responsive (30 fps is plenty for this UI).
             Screen.sleepTimeout = SleepTimeout.NeverSleep;
