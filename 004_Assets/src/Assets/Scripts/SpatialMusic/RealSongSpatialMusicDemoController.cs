@@ -738,11 +738,7 @@ namespace SpatialBehaviorEngine.SpatialMusic.Authoring
                     visual.activeCustomTrajectoryIndex = -1;
                     visual.motionMode = RealSongComponentMotionMode.Still;
                     if (visual.speedEvolution == RealSongSpeedEvolutionMode.CustomVT)
-                        visual.speedEvolution = RealSongSpeedEvolutionMode.Constant;
-                    visual.customSpeedWasAutoSelected = false;
-                    if (visual.speedEvolutionDropdown != null)
-                        visual.speedEvolutionDropdown.SetValueWithoutNotify((int)visual.speedEvolution);
-                    RefreshDropdownCaption(visual.speedEvolutionDropdown, (int)visual.speedEvolution);
+                        SetComponentSpeedEvolution(visualIndex, (int)RealSongSpeedEvolutionMode.Constant);
                 }
                 else if (visual.activeCustomTrajectoryIndex > customIndex)
                 {
