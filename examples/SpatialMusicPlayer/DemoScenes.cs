@@ -7,7 +7,7 @@ using static SpatialMusicPlayer.SceneKit;
 
 namespace SpatialMusicPlayer
 {
-    /// <summary>The three demo scenes of Assets/SpatialBehaviorEngine/Demos and 006_Scripts.</summary>
+    /// <summary>The three demo scenes of Assets/SpatialBehaviorEngine/Demos.</summary>
     public static class DemoScenes
     {
         public static void TrajectoryDemo(SceneOptions options)

@@ -1,4 +1,3 @@
-using SpatialBehaviorEngine.Demos.EmbodiedChat;
 using UnityEngine;
 using UnityEngine.UI;
 
