@@ -8,7 +8,7 @@ using static SpatialMusicPlayer.SceneKit;
 
 namespace SpatialMusicPlayer
 {
-    /// <summary>The real-song runtime scenes of 004_Assets: the authoring controller and the rule-based player.</summary>
+    /// <summary>The real-song runtime scenes of Assets/SpatialBehaviorEngine/SpatialMusic: the authoring controller and the rule-based player.</summary>
     public static class RealSongScenes
     {
         private static readonly string[] DisplayNames = { "Lead Vocal", "Drums", "Bass", "Other Instruments" };
