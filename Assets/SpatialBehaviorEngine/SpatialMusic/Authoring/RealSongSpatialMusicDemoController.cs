@@ -1284,11 +1284,10 @@ namespace SpatialBehaviorEngine.SpatialMusic.Authoring
                         Vector3.forward * amplitude * (Mathf.Cos(phase) - 2f * Mathf.Cos(phase * 2f)) / 3f;
                     break;
                 case RealSongComponentMotionMode.GlowStick:
-                    float cyclePhase = phase;
                     float swing =
-                        0.78f * Mathf.Sin(cyclePhase) +
-                        0.18f * Mathf.Sin(cyclePhase * 3f) +
-                        0.04f * Mathf.Cos(cyclePhase * 5f + 0.35f);
+                        0.78f * Mathf.Sin(phase) +
+                        0.18f * Mathf.Sin(phase * 3f) +
+                        0.04f * Mathf.Cos(phase * 5f + 0.35f);
                     float maxAngle = Mathf.InverseLerp(0f, 4f, visual.localIntensity);
                     float angle = swing * Mathf.Lerp(0f, 68f, maxAngle) * Mathf.Deg2Rad;
                     float length = sceneRadius * Mathf.Lerp(0.22f, 0.4f, intensity);

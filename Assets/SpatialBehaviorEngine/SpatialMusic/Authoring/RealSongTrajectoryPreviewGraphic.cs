@@ -60,18 +60,17 @@ namespace SpatialBehaviorEngine.SpatialMusic.Authoring
             AddSegment(vertexHelper, center - isoX, center + isoX, 1.0f, axisColor);
 
             float scale = Mathf.Lerp(0.12f, 1.0f, localIntensity / 4.0f);
-            const int segments = SegmentCount;
             Vector2 previous = ToRectPoint(EvaluatePath(0.0f), rect, scale);
-            for (int index = 1; index <= segments; index++)
+            for (int index = 1; index <= SegmentCount; index++)
             {
-                float phase = (index / (float)segments) * Mathf.PI * 2.0f;
+                float phase = (index / (float)SegmentCount) * Mathf.PI * 2.0f;
                 Vector2 next = ToRectPoint(EvaluatePath(phase), rect, scale);
                 AddSegment(vertexHelper, previous, next, 1.8f, new Color(color.r, color.g, color.b, 0.82f * color.a));
                 previous = next;
             }
 
             Vector2 dot = ToRectPoint(EvaluatePath(runtimePhase), rect, scale);
-            AddDisc(vertexHelper, dot, 3.2f, new Color(color.r, color.g, color.b, color.a));
+            AddDisc(vertexHelper, dot, 3.2f, color);
         }
 
         Vector2 EvaluatePath(float phase)
@@ -80,12 +79,12 @@ namespace SpatialBehaviorEngine.SpatialMusic.Authoring
         }
 
 
-        public static Vector2 EvaluateModePath(SpatialBehaviorEngine.SpatialMusic.Authoring.RealSongComponentMotionMode mode, float phase, SpatialBehaviorEngine.SpatialMusic.RealSongCustomTrajectoryData custom = null)
+        public static Vector2 EvaluateModePath(RealSongComponentMotionMode mode, float phase, RealSongCustomTrajectoryData custom = null)
         {
             return ProjectToPreview(EvaluateModePath3D(mode, phase, custom));
         }
 
-        public static Vector3 EvaluateModePath3D(SpatialBehaviorEngine.SpatialMusic.Authoring.RealSongComponentMotionMode mode, float phase, SpatialBehaviorEngine.SpatialMusic.RealSongCustomTrajectoryData custom = null)
+        public static Vector3 EvaluateModePath3D(RealSongComponentMotionMode mode, float phase, RealSongCustomTrajectoryData custom = null)
         {
             switch (mode)
             {
@@ -119,7 +118,7 @@ namespace SpatialBehaviorEngine.SpatialMusic.Authoring
                 case RealSongComponentMotionMode.Custom:
                     if (custom == null) return Vector3.zero;
                     custom.EnsureDefaults();
-                    return (SpatialBehaviorEngine.SpatialMusic.RealSongCustomTrajectorySampler.SampleClosed(custom.pathPoints3D, phase / (Mathf.PI * 2.0f)) - Vector3.one * 0.5f) * 2.0f;
+                    return (RealSongCustomTrajectorySampler.SampleClosed(custom.pathPoints3D, phase / (Mathf.PI * 2.0f)) - Vector3.one * 0.5f) * 2.0f;
                 case RealSongComponentMotionMode.OrbitHorizontalXZ:
                     return new Vector3(0.72f * Mathf.Cos(phase), 0.0f, 0.72f * Mathf.Sin(phase));
                 case RealSongComponentMotionMode.Corkscrew3D:
