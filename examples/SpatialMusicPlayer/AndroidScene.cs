@@ -6,7 +6,7 @@ using static SpatialMusicPlayer.SceneKit;
 
 namespace SpatialMusicPlayer
 {
-    /// <summary>The Android app scene of 005_Assets on the stand-in device: the real-song runtime plus its controller.</summary>
+    /// <summary>The Android app scene of Assets/SpatialBehaviorEngine/Apps/SpatialMusicAndroid on the stand-in device: the real-song runtime plus its controller.</summary>
     public static class AndroidScene
     {
         public const long PlaceholderModelBytes = 167772160L;

@@ -442,7 +442,7 @@ namespace UnityEngine
             private static int SourceOf(float hz) => hz < BandEdgesHz[0] ? 1 : hz < BandEdgesHz[1] ? 3 : hz < BandEdgesHz[2] ? 2 : 0;
         }
 
-        /// <summary>Stands for the app's Java plugin (005_Assets/src/Assets/Plugins/Android/SpatialMusicPackagePicker.java): the
+        /// <summary>Stands for the app's Java plugin (Assets/Plugins/Android/SpatialMusicPackagePicker.java): the
         /// document picker is answered by the player, and the chosen file is copied into the cache.</summary>
         public static class PackagePicker
         {
