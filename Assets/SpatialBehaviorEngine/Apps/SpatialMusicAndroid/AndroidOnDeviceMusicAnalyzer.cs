@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using SpatialBehaviorEngine.Apps;
 
 namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
 {
@@ -63,7 +62,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
                 }
                 elements[stem] = new MusicElementTrack { elementId = ElementIds[stem], stemRole = StemRoles[stem], instrumentRole = InstrumentRoles[stem], preferredAzimuth = Azimuth[stem], preferredElevation = Elevation[stem], preferredDistance = Distance[stem], events = events };
             }
-            return new MusicArrangementAnalysis { schemaVersion = 1, analysisId = songId + "-spatial-music-catalog-1", durationSeconds = duration, bpm = bpm, beatsPerBar = 4, barsPerPhrase = 16, sections = sections, elements = elements, melody = melody };
+            return new MusicArrangementAnalysis { schemaVersion = 1, analysisId = songId + "-" + AndroidPreprocessedSongLibrary.ProcessorVersion, durationSeconds = duration, bpm = bpm, beatsPerBar = 4, barsPerPhrase = 16, sections = sections, elements = elements, melody = melody };
         }
 
         private static float[] ReadMono(string path, out int sampleRate)
@@ -250,16 +249,16 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
         private static MelodyNoteEvent[] EstimateMelody(float[] vocals, int sampleRate, float duration)
         {
             var windowLength = (int)(sampleRate * 0.08f); var hop = (int)(sampleRate * 0.2f);
-            var minLag = (int)(sampleRate / 900f); var maxLag = (int)(sampleRate / 75f); var result = new System.Collections.Generic.List<MelodyNoteEvent>();
+            var minLag = (int)(sampleRate / 900f); var maxLag = (int)(sampleRate / 75f); var result = new List<MelodyNoteEvent>();
             for (var start = 0; start < Math.Max(0, vocals.Length - windowLength); start += hop)
             {
                 if (!AndroidHtdemucsFft.TryEstimatePitch(vocals, start, windowLength, minLag, maxLag,
                         out var lag, out var confidence, out var rms)) continue;
                 if (rms < 0.004f || confidence < 0.32f) continue;
-                var midi = (int)System.Math.Round(69 + 12 * System.Math.Log(sampleRate / (lag * 440.0), 2));
+                var midi = (int)Math.Round(69 + 12 * Math.Log(sampleRate / (lag * 440.0), 2));
                 if (midi < 36 || midi > 96) continue;
                 var time = start / (float)sampleRate;
-                result.Add(new MelodyNoteEvent { startTime = time, duration = System.Math.Min(0.20f, duration - time), midiNote = midi, strength = System.Math.Min(1f, rms * 20f), confidence = System.Math.Min(1f, confidence) });
+                result.Add(new MelodyNoteEvent { startTime = time, duration = Math.Min(0.20f, duration - time), midiNote = midi, strength = Math.Min(1f, rms * 20f), confidence = Math.Min(1f, confidence) });
             }
             return result.ToArray();
         }

@@ -60,7 +60,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
             int sourceChannels = clip.channels;
             int sourceRate = clip.frequency;
             int sourceFrames = clip.samples;
-            long longTarget = (long)System.Math.Round(sourceFrames * 44100d / System.Math.Max(1, sourceRate));
+            long longTarget = (long)Math.Round(sourceFrames * (double)AndroidHtdemucsFft.SampleRate / Math.Max(1, sourceRate));
             long longMix = longTarget * 2L;
             if (sourceChannels <= 0 || sourceRate <= 0 || sourceFrames <= 0 || longTarget <= 0L || longTarget > int.MaxValue || longMix > int.MaxValue)
             { if (clip) UnityEngine.Object.Destroy(clip); Finish(); failed?.Invoke("The selected song is too large to process safely on this phone."); yield break; }
@@ -141,21 +141,21 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
                 using (var nativeSession = new HtdemucsInferenceSession(modelPath))
                 {
                     for (int sourceIndex = 0; sourceIndex < SourceCount; sourceIndex++)
-                        writers[sourceIndex] = new WaveWriter(Path.Combine(temporary, ModelSources[sourceIndex] + ".wav"), 44100, ChannelCount);
+                        writers[sourceIndex] = new WaveWriter(Path.Combine(temporary, ModelSources[sourceIndex] + ".wav"), AndroidHtdemucsFft.SampleRate, ChannelCount);
                     var tail = new float[8][];
                     for (int buffer = 0; buffer < tail.Length; buffer++)
                         tail[buffer] = new float[TailCapacity];
                     var tailWeight = new float[TailCapacity];
                     int tailCount = 0;
-                    var segment = new float[ChannelCount * 343980];
+                    var segment = new float[ChannelCount * AndroidHtdemucsFft.SegmentSamples];
                     var magnitude = new float[2752512];
                     int expectedSegments = Math.Max(1, (frameCount + Stride - 1) / Stride);
                     int completedSegments = 0;
                     for (int offset = 0; offset < frameCount; offset += Stride)
                     {
                         token.ThrowIfCancellationRequested();
-                        int chunkLength = Math.Min(343980, frameCount - offset);
-                        int trimStart = (343980 - chunkLength) / 2;
+                        int chunkLength = Math.Min(AndroidHtdemucsFft.SegmentSamples, frameCount - offset);
+                        int trimStart = (AndroidHtdemucsFft.SegmentSamples - chunkLength) / 2;
                         ExtractPaddedSegment(mix, frameCount, offset, chunkLength, trimStart, segment);
                         state.Set(0.08f + 0.8f * completedSegments / expectedSegments,
                             "Separating vocals, drums, bass, and instruments " + (completedSegments + 1) + " / " + expectedSegments + "…");
@@ -194,7 +194,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
         {
             int boundaryStart = sourceFrameOffset + coreFrames;
             int leftChannel = 0, rightChannel = channels == 1 ? 0 : 1;
-            if (sourceRate == 44100)
+            if (sourceRate == AndroidHtdemucsFft.SampleRate)
             {
                 int directFrames = Math.Min(coreFrames, targetFrames - targetFrameOffset);
                 for (int frame = 0; frame < directFrames; frame++)
@@ -206,7 +206,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
                 }
                 return targetFrameOffset + directFrames;
             }
-            double ratio = sourceRate / 44100d;
+            double ratio = sourceRate / (double)AndroidHtdemucsFft.SampleRate;
             for (; targetFrameOffset < targetFrames; targetFrameOffset++)
             {
                 double sourcePosition = targetFrameOffset * ratio;
@@ -246,7 +246,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
 
         private static void ExtractPaddedSegment(float[] mix, int songLength, int offset, int chunkLength, int trim, float[] segment)
         {
-            int segmentLength = 343980;
+            int segmentLength = AndroidHtdemucsFft.SegmentSamples;
             if (segment == null || segment.Length != ChannelCount * segmentLength) throw new ArgumentException("Invalid reusable htdemucs segment buffer.");
             int desiredFirst = offset - trim;
             int firstReadFrame = Math.Max(0, desiredFirst);
@@ -269,8 +269,8 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
                 for (int sourceIndex = 0; sourceIndex < SourceCount; sourceIndex++)
                 {
                     int leftBuffer = sourceIndex * 2, rightBuffer = leftBuffer + 1;
-                    float leftValue = separated[leftBuffer * 343980 + trimStart + frame] * weight;
-                    float rightValue = separated[rightBuffer * 343980 + trimStart + frame] * weight;
+                    float leftValue = separated[leftBuffer * AndroidHtdemucsFft.SegmentSamples + trimStart + frame] * weight;
+                    float rightValue = separated[rightBuffer * AndroidHtdemucsFft.SegmentSamples + trimStart + frame] * weight;
                     if (frame < priorTailCount)
                     {
                         leftValue += tail[leftBuffer][frame];
@@ -289,7 +289,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
             }
             for (int bufferIndex = 0; bufferIndex < tail.Length; bufferIndex++)
             {
-                int sourceBase = bufferIndex * 343980 + trimStart;
+                int sourceBase = bufferIndex * AndroidHtdemucsFft.SegmentSamples + trimStart;
                 for (int frame = 0; frame < nextTailCount; frame++)
                 {
                     int sourceIndex = finalCount + frame;
@@ -304,7 +304,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
 
         private static float[] CreateSegmentWeights()
         {
-            var weights = new float[343980];
+            var weights = new float[AndroidHtdemucsFft.SegmentSamples];
             int half = weights.Length / 2;
             for (int i = 0; i < weights.Length; i++) weights[i] = i < half ? (i + 1f) / half : (float)(weights.Length - i) / (weights.Length - half);
             return weights;
@@ -345,7 +345,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
         private static void WriteManifest(string directory, string songId, string title, AndroidDeviceSongInfo song)
         {
             var manifest = new AndroidProcessedSongManifest {
-                schemaVersion = 1, processorVersion = "spatial-music-catalog-1", separationModel = "htdemucs",
+                schemaVersion = 1, processorVersion = AndroidPreprocessedSongLibrary.ProcessorVersion, separationModel = AndroidPreprocessedSongLibrary.SeparationModel,
                 songId = songId, displayName = title,
                 sourceFingerprint = song.mediaId + "-" + song.sizeBytes,
                 analysisFile = "analysis.json",
@@ -362,9 +362,8 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
             string stem = safe.ToString().Trim('-'); if (stem.Length == 0) stem = "song";
             using (var hash = SHA256.Create()) {
                 byte[] value = hash.ComputeHash(Encoding.UTF8.GetBytes(song.mediaId + ":" + song.sizeBytes + ":" + song.durationMilliseconds));
-                lowered = stem + "-" + BitConverter.ToString(value, 0, 5).Replace("-", string.Empty).ToLowerInvariant();
+                return stem + "-" + BitConverter.ToString(value, 0, 5).Replace("-", string.Empty).ToLowerInvariant();
             }
-            return lowered;
         }
 
         private static void TryDeleteDirectory(string path) { try { if (Directory.Exists(path)) Directory.Delete(path, true); } catch (Exception) { } }
@@ -387,8 +386,8 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
             {
                 using (var tensorClass = new AndroidJavaClass("org.pytorch.executorch.Tensor"))
                 using (var valueClass = new AndroidJavaClass("org.pytorch.executorch.EValue"))
-                using (var mixTensor = tensorClass.CallStatic<AndroidJavaObject>("fromBlob", mix, new long[] { 1, ChannelCount, 343980 }))
-                using (var magnitudeTensor = tensorClass.CallStatic<AndroidJavaObject>("fromBlob", magnitude, new long[] { 1, 4, 2048, 336 }))
+                using (var mixTensor = tensorClass.CallStatic<AndroidJavaObject>("fromBlob", mix, new long[] { 1, ChannelCount, AndroidHtdemucsFft.SegmentSamples }))
+                using (var magnitudeTensor = tensorClass.CallStatic<AndroidJavaObject>("fromBlob", magnitude, new long[] { 1, 4, AndroidHtdemucsFft.FrequencyBins, AndroidHtdemucsFft.FrameCount }))
                 using (var mixValue = valueClass.CallStatic<AndroidJavaObject>("from", mixTensor))
                 using (var magnitudeValue = valueClass.CallStatic<AndroidJavaObject>("from", magnitudeTensor))
                 {

@@ -153,7 +153,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
                         string output = ResolvePackageFile(temporaryDirectory, file);
                         string parent = Path.GetDirectoryName(output);
                         if (!string.IsNullOrWhiteSpace(parent)) Directory.CreateDirectory(parent);
-                        using (Stream input = entry.Open()) using (FileStream file_output = File.Create(output)) input.CopyTo(file_output);
+                        using (Stream input = entry.Open()) using (FileStream fileOutput = File.Create(output)) input.CopyTo(fileOutput);
                     }
                 }
                 AndroidPreprocessedSongInfo validated;

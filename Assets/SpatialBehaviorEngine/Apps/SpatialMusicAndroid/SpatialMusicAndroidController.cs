@@ -320,8 +320,8 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
 
             float comfortScale = Mathf.Lerp(1f, 0.68f, comfort);
             float motionSpeed = Mathf.Lerp(0.3f, 2.35f, movement) * comfortScale;
-            float localIntensity = Mathf.Lerp(1f, 0.78f, comfort);
-            float intensity = Mathf.Lerp(0.45f, 2.65f, energy) * localIntensity;
+            float intensityScale = Mathf.Lerp(1f, 0.78f, comfort);
+            float intensity = Mathf.Lerp(0.45f, 2.65f, energy) * intensityScale;
             RealSongComponentVisual[] visuals = spatialMusicController.componentVisuals ?? Array.Empty<RealSongComponentVisual>();
             for (int i = 0; i < visuals.Length; i++)
             {
@@ -344,15 +344,15 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
             {
                 case 1:
                     SetSlider(voiceDistanceSlider, 0.34f); SetSlider(movementSlider, 0.68f); SetSlider(energySlider, 0.72f); SetSlider(comfortSlider, 0.56f);
-                    spatialMusicController?.SetRuleProfile(4);
+                    spatialMusicController?.SetRuleProfile((int)RealSongRuleProfile.GlowStick);
                     break;
                 case 2:
                     SetSlider(voiceDistanceSlider, 0.52f); SetSlider(movementSlider, 0.48f); SetSlider(energySlider, 0.5f); SetSlider(comfortSlider, 0.72f);
-                    spatialMusicController?.SetRuleProfile(3);
+                    spatialMusicController?.SetRuleProfile((int)RealSongRuleProfile.Immersive);
                     break;
                 default:
                     SetSlider(voiceDistanceSlider, 0.12f); SetSlider(movementSlider, 0.34f); SetSlider(energySlider, 0.52f); SetSlider(comfortSlider, 0.78f);
-                    spatialMusicController?.SetRuleProfile(1);
+                    spatialMusicController?.SetRuleProfile((int)RealSongRuleProfile.VocalFocus);
                     break;
             }
             ApplyShape();
