@@ -9,7 +9,7 @@ using static SpatialMusicPlayer.SceneKit;
 namespace SpatialMusicPlayer
 {
     /// <summary>
-    /// The desktop app scene of 002_App: the real-song scene with no installed song, plus the localization, the
+    /// The desktop app scene of Assets/SpatialBehaviorEngine/Apps/SpatialMusicDesktop: the real-song scene with no installed song, plus the localization, the
     /// authoring shell and the beginner pages. A widget whose field name is already taken in the scene carries its
     /// owner's prefix ("shell." or "beginner.").
     /// </summary>
