@@ -290,8 +290,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicDesktop
 
         public void BeginSaveSpatialRecording()
         {
-            var message = string.Empty;
-            TrySaveSpatialRecordingWithPrompt(out message);
+            TrySaveSpatialRecordingWithPrompt(out var message);
             SetStatus(message);
             if (beginnerExperience != null) beginnerExperience.SetStatus(message);
         }
@@ -583,13 +582,12 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicDesktop
             }
 
             SetImportStatus("Song processing failed:\n" + error);
-            var failed = activeImport;
-            CompleteFailedJob(failed, "Failed");
+            CompleteFailedJob(activeImport, "Failed");
         }
 
         private void CompleteFailedJob(SongImportJob job, string error)
         {
-            job.view?.SetFailed(string.IsNullOrWhiteSpace(error) ? "Failed" : "Failed");
+            job.view?.SetFailed("Failed");
             CompleteJob(job);
         }
 

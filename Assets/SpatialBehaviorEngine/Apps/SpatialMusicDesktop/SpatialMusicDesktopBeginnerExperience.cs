@@ -193,9 +193,8 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicDesktop
 
         public void ApplySurpriseRecipe()
         {
-            var current = selectedRecipe;
             var offset = Random.Range(1, RecipeNames.Length);
-            var next = (int)((int)current + offset) % RecipeNames.Length;
+            var next = ((int)selectedRecipe + offset) % RecipeNames.Length;
             ApplyRecipe(next);
             SetStatus("Surprise idea: " + RecipeNames[next] + ".");
         }
@@ -270,7 +269,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicDesktop
             selectedRecipe = SpatialMusicBeginnerRecipe.DreamyOrbit;
             if (spatialMusicController != null)
             {
-                spatialMusicController.SetRuleProfile(3);
+                spatialMusicController.SetRuleProfile((int)RealSongRuleProfile.Immersive);
             }
             SetSliderWithoutNotify(movementSlider, 0.68f);
             SetSliderWithoutNotify(energySlider, 0.78f);
@@ -283,7 +282,7 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicDesktop
         {
             if (spatialMusicController != null)
             {
-                spatialMusicController.SetRuleProfile(2);
+                spatialMusicController.SetRuleProfile((int)RealSongRuleProfile.BeatDriven);
             }
             SetSliderWithoutNotify(movementSlider, 0.78f);
             SetSliderWithoutNotify(energySlider, 0.68f);
@@ -654,11 +653,11 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicDesktop
             switch (recipe)
             {
                 case SpatialMusicBeginnerRecipe.GlowStickConcert:
-                    return 4;
+                    return (int)RealSongRuleProfile.GlowStick;
                 case SpatialMusicBeginnerRecipe.DreamyOrbit:
-                    return 3;
+                    return (int)RealSongRuleProfile.Immersive;
                 default:
-                    return 1;
+                    return (int)RealSongRuleProfile.VocalFocus;
             }
         }
 
