@@ -44,7 +44,7 @@ namespace SpatialBehaviorEngine.SpatialMusic.Authoring
         public void SetTool(int value)
         {
             CommitActiveStroke();
-            tool = (RealSongPaintingTool)Mathf.Clamp(value, 0, 4);
+            tool = (RealSongPaintingTool)Mathf.Clamp(value, 0, (int)RealSongPaintingTool.Circle);
         }
 
         public void SetPoints(Vector2[] values)
