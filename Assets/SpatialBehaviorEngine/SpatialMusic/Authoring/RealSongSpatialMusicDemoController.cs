@@ -1288,8 +1288,7 @@ namespace SpatialBehaviorEngine.SpatialMusic.Authoring
                         0.78f * Mathf.Sin(phase) +
                         0.18f * Mathf.Sin(phase * 3f) +
                         0.04f * Mathf.Cos(phase * 5f + 0.35f);
-                    float maxAngle = Mathf.InverseLerp(0f, 4f, visual.localIntensity);
-                    float angle = swing * Mathf.Lerp(0f, 68f, maxAngle) * Mathf.Deg2Rad;
+                    float angle = swing * Mathf.Lerp(0f, 68f, intensity) * Mathf.Deg2Rad;
                     float length = sceneRadius * Mathf.Lerp(0.22f, 0.4f, intensity);
                     Vector3 direction = (Vector3.up * Mathf.Cos(angle) + Vector3.right * Mathf.Sin(angle)).normalized;
                     localOffset = -Vector3.up * length + direction * length;
