@@ -60,7 +60,7 @@ namespace SpatialBehaviorEngine.SpatialMusic.Authoring
             UpdateReceiverPresentation();
             if (masterAudioSource == null || masterAudioSource.clip == null) return;
 
-            HandleKeyboardShortcuts();
+            SyncRuleDropdown();
 
             if (hasStarted && !isPaused)
             {
@@ -2009,7 +2009,7 @@ namespace SpatialBehaviorEngine.SpatialMusic.Authoring
             }
         }
 
-        private void HandleKeyboardShortcuts()
+        private void SyncRuleDropdown()
         {
             if (ruleDropdown != null && ruleDropdown.value != (int)selectedRule)
                 ruleDropdown.SetValueWithoutNotify((int)selectedRule);
