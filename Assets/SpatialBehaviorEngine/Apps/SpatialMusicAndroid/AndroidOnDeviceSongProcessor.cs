@@ -246,16 +246,15 @@ namespace SpatialBehaviorEngine.Apps.SpatialMusicAndroid
 
         private static void ExtractPaddedSegment(float[] mix, int songLength, int offset, int chunkLength, int trim, float[] segment)
         {
-            int segmentLength = AndroidHtdemucsFft.SegmentSamples;
-            if (segment == null || segment.Length != ChannelCount * segmentLength) throw new ArgumentException("Invalid reusable htdemucs segment buffer.");
+            if (segment == null || segment.Length != ChannelCount * AndroidHtdemucsFft.SegmentSamples) throw new ArgumentException("Invalid reusable htdemucs segment buffer.");
             int desiredFirst = offset - trim;
             int firstReadFrame = Math.Max(0, desiredFirst);
-            int lastReadFrame = Math.Min(songLength, desiredFirst + segmentLength);
+            int lastReadFrame = Math.Min(songLength, desiredFirst + AndroidHtdemucsFft.SegmentSamples);
             int readLength = Math.Max(0, lastReadFrame - firstReadFrame);
             int destinationOffset = firstReadFrame - desiredFirst;
-            if (readLength != segmentLength) Array.Clear(segment, 0, segment.Length);
+            if (readLength != AndroidHtdemucsFft.SegmentSamples) Array.Clear(segment, 0, segment.Length);
             for (int channel = 0; channel < ChannelCount; channel++)
-                Array.Copy(mix, channel * songLength + firstReadFrame, segment, channel * segmentLength + destinationOffset, readLength);
+                Array.Copy(mix, channel * songLength + firstReadFrame, segment, channel * AndroidHtdemucsFft.SegmentSamples + destinationOffset, readLength);
         }
 
         private static void WriteWeightedChunk(WaveWriter[] writers, float[] separated, int trimStart, int chunkLength, int finalCount,
